@@ -1,0 +1,6 @@
+namespace Twitch_Switch.Models;
+
+public class RecentGames : BaseGamesModel
+{
+    public int Id { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Twitch_Switch.ValueConverters
+{
+    public class RefreshImageConverter
+    {
+    }
+}

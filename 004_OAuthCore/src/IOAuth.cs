@@ -1,0 +1,7 @@
+namespace OAuth.Core
+{
+    public interface IOAuth
+    {
+        void Run();
+    }
+}
