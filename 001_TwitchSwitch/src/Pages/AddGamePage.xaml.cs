@@ -17,5 +17,10 @@ namespace Twitch_Switch.Pages
             InitializeComponent();
             DataContext = new AddGameViewModel(process);
         }
+
+        /// <summary>
+        /// Searches the Twitch categories for the text typed so far.
+        /// </summary>
+        private void Category_KeyUp(object sender, System.Windows.Input.KeyEventArgs e) => ((AddGameViewModel)DataContext).CommandModel.CategoryKeyDownCommand.Execute(((ComboBox)sender).Text);
     }
 }

@@ -14,5 +14,12 @@ namespace Twitch_Switch.Pages
         {
             InitializeComponent();
         }
+
+        /// <summary>
+        /// "loaded" refreshes the list and starts the timer; any other value stops it.
+        /// </summary>
+        private void Page_Loaded(object sender, System.Windows.RoutedEventArgs e) => ((CommunityPageViewModel)DataContext).LoadedCommand.Execute("loaded");
+
+        private void Page_Unloaded(object sender, System.Windows.RoutedEventArgs e) => ((CommunityPageViewModel)DataContext).LoadedCommand.Execute("unloaded");
     }
 }

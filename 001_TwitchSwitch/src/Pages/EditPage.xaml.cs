@@ -17,5 +17,15 @@ namespace Twitch_Switch.Pages
             InitializeComponent();
             DataContext = new EditPageViewModel(item);
         }
+
+        /// <summary>
+        /// Searches the Twitch categories for the text typed so far.
+        /// </summary>
+        private void Category_KeyUp(object sender, System.Windows.Input.KeyEventArgs e) => ((EditPageViewModel)DataContext).CommandModel.CategoryKeyDownCommand.Execute(((ComboBox)sender).Text);
+
+        /// <summary>
+        /// A selected title can be removed from the history.
+        /// </summary>
+        private void TitleListView_SelectionChanged(object sender, SelectionChangedEventArgs e) => ((EditPageViewModel)DataContext).CommandModel.TitleListViewSelectionChangedCommand.Execute(((ListView)sender).SelectedItem);
     }
 }

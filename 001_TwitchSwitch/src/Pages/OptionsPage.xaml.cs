@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Twitch_Switch.ViewModels;
-using static Twitch_Switch.ViewModels.DashboardViewModel;
+using static Twitch_Switch.ViewModels.DashboardPageViewModel;
 
 namespace Twitch_Switch.Pages
 {
