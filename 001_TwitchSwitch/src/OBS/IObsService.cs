@@ -23,9 +23,9 @@ namespace Twitch_Switch.OBS
         event EventHandler<string> CurrentSceneChanged;
         /// <summary>Dispara cuando cambian las escenas disponibles en OBS (nuevas, renombradas o borradas).</summary>
         event EventHandler SceneListChanged;
-        event EventHandler<ValueTuple<string, int, bool>> SceneItemEnableStateChanged;
-        event EventHandler<ValueTuple<string, bool>> InputMuteStateChanged;
-        event EventHandler<ValueTuple<string, float>> InputVolumeChanged;
+        event EventHandler<(string sceneName, int itemId, bool enabled)> SceneItemEnableStateChanged;
+        event EventHandler<(string inputName, bool muted)> InputMuteStateChanged;
+        event EventHandler<(string inputName, float volumeDb)> InputVolumeChanged;
         event EventHandler AudioInputsChanged;
         /// <summary>
         /// Unlike the other events this is a plain Action, so subscribers receive the state without

@@ -1,4 +1,3 @@
-using Bot.UIElements;
 using Newtonsoft.Json.Linq;
 using OBSWebsocketDotNet;
 using OBSWebsocketDotNet.Communication;
