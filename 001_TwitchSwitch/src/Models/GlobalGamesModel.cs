@@ -9,4 +9,6 @@ public class GlobalGamesModel : IBaseGamesModel
     public string boxArtUrl { get; set; }
     public string category { get; set; }
     public Executables executables { get; set; }
+
+    public bool Equals(BaseGamesModel other) => other is not null && application == other.application;
 }

@@ -8,31 +8,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using Twitch_Switch.AppSettings;
 using Twitch_Switch.Logging;
-using Twitch_Switch.Sessions;
 using Twitch_Switch.TokenGenerator;
 using Twitch_Switch_Admin.Model;
 using Newtonsoft.Json;
 
 namespace Twitch_Switch.Twitch
 {
-    public interface IApiClient
-    {
-        string ApiBase { get; }
-
-        Task<ObservableCollection<User>> GetLiveStreamUsersAsync(string endpoint);
-        Task<int> GetUserOnlineAsync(string endpoint);
-        Task<TResp> AddUserAsync<TResp>(User user, string endpoint);
-        Task<T> GetGoLiveNotificationAsync<T>(string url);
-        Task<T> PostJsonAsync<T>(string endpoint);
-        Task<HttpResponseMessage> PostJsonRawAsync(string endpoint, object body);
-        Task<HttpResponseMessage> PostJsonRawAsync(string endpoint, object body, JwtAuthMode mode);
-        Task<T> GetLastClickCountAsync<T>(int id, string endpoint);
-        Task CountUpAsync(int id, int? clicks, string endpoint);
-
-        void SetTwitchAccessToken(string twitchAccessToken);
-        void ClearTwitchAccessToken();
-    }
-
     /// <summary>
     /// HTTP transport for talking to the Twitch Switch API.
     /// </summary>
@@ -349,7 +330,7 @@ namespace Twitch_Switch.Twitch
             try
             {
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
-                request.Headers.TryAddWithoutValidation("Client-ID", ClientID.ID);
+                request.Headers.TryAddWithoutValidation("Client-ID", Models.ClientID.ID);
                 // The stored access token is sent as the raw Authorization value. No
                 // "Bearer"/"OAuth" prefix is added here.
                 request.Headers.TryAddWithoutValidation("Authorization", _settings.AccessToken);

@@ -6,16 +6,6 @@ using Twitch_Switch.TokenGenerator;
 
 namespace Twitch_Switch.Twitch
 {
-    public interface ITwitchApiService
-    {
-        TwitchHelixApi Helix { get; }
-        bool LoggedIn { get; }
-        Task<bool> IsPartnerAffiliate();
-        Task InitAsync();
-        event Action<string> Log;
-        event Action<string, Exception> Error;
-    }
-
     /// <summary>
     /// Wraps a TwitchHelixApi built from the access token stored at construction time. It forwards
     /// the Helix Log and Error events through its own events.
@@ -31,7 +21,7 @@ namespace Twitch_Switch.Twitch
             Helix = new TwitchHelixApi(
                 new TwitchLib.Api.TwitchAPI(),
                 settings.AccessToken,
-                ClientID.ID,
+                Models.ClientID.ID,
                 null);
             Helix.Log += (s) => Log?.Invoke(s);
             Helix.Error += (s, e) => Error?.Invoke(s, e);

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using Twitch_Switch.Commands;
-using Twitch_Switch.ValueObjects;
 
 namespace Twitch_Switch.ViewModels
 {

@@ -40,6 +40,7 @@ using System.Windows.Media.Animation;
 using TwitchLib.Api;
 using Twitch_Switch.Internet;
 using Twitch_Switch.Remote;
+using ClientID = Twitch_Switch.Models.ClientID;
 
 namespace Twitch_Switch.ViewModels
 {
