@@ -1,0 +1,129 @@
+using System.Collections.ObjectModel;
+using System.Net;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Twitch_Switch.Files;
+using Twitch_Switch.Logging;
+using Twitch_Switch.TokenGenerator;
+using Twitch_Switch.Twitch;
+using Twitch_Switch_Admin.Model;
+using Xunit;
+
+namespace TwitchSwitch.Tests.Core;
+
+/// <summary>
+/// StartLogin opens the consent page with Process.Start (UseShellExecute), which on Linux runs the
+/// first xdg-open on PATH. The test's xdg-open writes the URL down; the test then plays the
+/// browser and calls the loopback redirect with a code and the state from that URL.
+/// </summary>
+[Collection("Core")]
+public class TokenGeneratorTests : IDisposable
+{
+    private readonly string _bin = Directory.CreateTempSubdirectory("ts-browser").FullName;
+    private readonly string _oldPath = Environment.GetEnvironmentVariable("PATH");
+    private readonly FakeApi _api = new();
+    private readonly List<string> _errors = new();
+    private readonly TaskCompletionSource<AccessToken> _handled = new();
+    private readonly TwitchTokenGenerator _generator;
+
+    public TokenGeneratorTests()
+    {
+        var script = Path.Combine(_bin, "xdg-open");
+        File.WriteAllText(script, "#!/bin/sh\nprintf '%s' \"$1\" > \"$(dirname \"$0\")/url.tmp\" && mv \"$(dirname \"$0\")/url.tmp\" \"$(dirname \"$0\")/url\"\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", _bin + ":" + _oldPath);
+
+        _generator = new TwitchTokenGenerator(_api, new LoggerService(new PathProvider()), "client-id");
+        _generator.SetNewTokenHandler(result => { _handled.TrySetResult(result.Token); return Task.CompletedTask; });
+        _generator.Error += _errors.Add;
+    }
+
+    public void Dispose()
+    {
+        _generator.Dispose();
+        Environment.SetEnvironmentVariable("PATH", _oldPath);
+        Directory.Delete(_bin, true);
+    }
+
+    /// <summary>Starts the login, waits for the browser call and answers the redirect.</summary>
+    private async Task<AccessToken> LoginAnswering(Func<string, string> state)
+    {
+        var login = _generator.StartLogin();
+        var urlFile = Path.Combine(_bin, "url");
+        for (var i = 0; i < 100 && !File.Exists(urlFile); i++)
+            await Task.Delay(100);
+        var url = File.ReadAllText(urlFile);
+        Assert.StartsWith("https://id.twitch.tv/oauth2/authorize?client_id=client-id&redirect_uri=http://localhost:61324", url);
+
+        using (var browser = new HttpClient(new HttpClientHandler { UseProxy = false }))
+        {
+            var sent = state(Regex.Match(url, "&state=([0-9A-F]{64})$").Groups[1].Value);
+            try { await browser.GetStringAsync("http://localhost:61324/?code=the-code&state=" + sent); }
+            catch (HttpRequestException) { }
+        }
+
+        Assert.Same(login, await Task.WhenAny(login, Task.Delay(15000)));
+        Assert.Same(_handled.Task, await Task.WhenAny(_handled.Task, Task.Delay(1000)));
+        return await _handled.Task;
+    }
+
+    [Fact]
+    public async Task RedeemedCodeReachesTheNewTokenHandler()
+    {
+        _api.Answer = new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = new StringContent("{\"access_token\":\"new-access\",\"refresh_token\":\"new-refresh\",\"scope\":[\"chat:read\"],\"expires_in\":14000,\"token_type\":\"bearer\"}")
+        };
+
+        var token = await LoginAnswering(state => state);
+
+        Assert.Equal("new-access", token.Access_token);
+        Assert.Equal("new-refresh", token.Refresh_token);
+        Assert.Equal("new-access", _generator.AccessTokenValue);
+        Assert.Equal("new-refresh", _generator.RefreshTokenValue);
+        Assert.Equal("new-access", _api.TwitchToken);
+        Assert.Equal(("twitch/redeemcode", JwtAuthMode.AppToken), (_api.Endpoint, _api.Mode));
+        Assert.Equal("{\"code\":\"the-code\",\"redirectUri\":\"http://localhost:61324\"}", _api.Body);
+        Assert.Empty(_errors);
+    }
+
+    [Theory]
+    [InlineData(false, "Redeem code failed: BadRequest")]
+    [InlineData(true, "Accesstoken is null cancel")]
+    public async Task RefusedRedeemOrWrongStateGivesANullTokenAndTheErrorEvent(bool wrongState, string error)
+    {
+        _api.Answer = new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = new StringContent("") };
+
+        Assert.Null(await LoginAnswering(state => wrongState ? new string('0', 64) : state));
+
+        Assert.Equal([error], _errors);
+        Assert.Equal(wrongState ? null : "twitch/redeemcode", _api.Endpoint);
+        Assert.Equal("", _generator.AccessTokenValue);
+    }
+
+    private sealed class FakeApi : IApiClient
+    {
+        public HttpResponseMessage Answer;
+        public string Endpoint, Body, TwitchToken;
+        public JwtAuthMode Mode;
+
+        public Task<HttpResponseMessage> PostJsonRawAsync(string endpoint, object body, JwtAuthMode mode)
+        {
+            (Endpoint, Body, Mode) = (endpoint, JsonConvert.SerializeObject(body), mode);
+            return Task.FromResult(Answer);
+        }
+
+        public void SetTwitchAccessToken(string twitchAccessToken) => TwitchToken = twitchAccessToken;
+        public void ClearTwitchAccessToken() => TwitchToken = null;
+
+        public string ApiBase => throw new NotSupportedException();
+        public Task<ObservableCollection<User>> GetLiveStreamUsersAsync(string endpoint) => throw new NotSupportedException();
+        public Task<int> GetUserOnlineAsync(string endpoint) => throw new NotSupportedException();
+        public Task<TResp> AddUserAsync<TResp>(User user, string endpoint) => throw new NotSupportedException();
+        public Task<T> GetGoLiveNotificationAsync<T>(string url) => throw new NotSupportedException();
+        public Task<T> PostJsonAsync<T>(string endpoint) => throw new NotSupportedException();
+        public Task<HttpResponseMessage> PostJsonRawAsync(string endpoint, object body) => throw new NotSupportedException();
+        public Task<T> GetLastClickCountAsync<T>(int id, string endpoint) => throw new NotSupportedException();
+        public Task CountUpAsync(int id, int? clicks, string endpoint) => throw new NotSupportedException();
+    }
+}
