@@ -307,6 +307,7 @@ namespace Twitch_Switch.ViewModels
                     {
                         
                         OptionsPageViewModel.LoadScanLocations();
+                        LoadFilePath();
                     });
 
                 MainPageViewModel.LoadUserGamesCollection();
@@ -1053,6 +1054,8 @@ namespace Twitch_Switch.ViewModels
                     {
                         SetNewGame(BaseGamesItem);
                     }
+
+                    HandleNewProcess();
                 }
             }
             catch (WebException) { InternetCheck.Start(); }

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Net;
+using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Twitch_Switch.Files;
@@ -16,7 +17,7 @@ namespace TwitchSwitch.Tests.Core;
 /// first xdg-open on PATH. The test's xdg-open writes the URL down; the test then plays the
 /// browser and calls the loopback redirect with a code and the state from that URL.
 /// </summary>
-[Collection("Core")]
+[Collection("Core"), SupportedOSPlatform("linux")]
 public class TokenGeneratorTests : IDisposable
 {
     private readonly string _bin = Directory.CreateTempSubdirectory("ts-browser").FullName;
@@ -67,7 +68,7 @@ public class TokenGeneratorTests : IDisposable
         return await _handled.Task;
     }
 
-    [Fact]
+    [LinuxFact]
     public async Task RedeemedCodeReachesTheNewTokenHandler()
     {
         _api.Answer = new HttpResponseMessage(HttpStatusCode.OK)
@@ -87,7 +88,7 @@ public class TokenGeneratorTests : IDisposable
         Assert.Empty(_errors);
     }
 
-    [Theory]
+    [LinuxTheory]
     [InlineData(false, "Redeem code failed: BadRequest")]
     [InlineData(true, "Accesstoken is null cancel")]
     public async Task RefusedRedeemOrWrongStateGivesANullTokenAndTheErrorEvent(bool wrongState, string error)
@@ -126,4 +127,15 @@ public class TokenGeneratorTests : IDisposable
         public Task<T> GetLastClickCountAsync<T>(int id, string endpoint) => throw new NotSupportedException();
         public Task CountUpAsync(int id, int? clicks, string endpoint) => throw new NotSupportedException();
     }
+}
+
+/// <summary>Only Linux has the xdg-open stand-in; elsewhere a real browser would open.</summary>
+public sealed class LinuxFactAttribute : FactAttribute
+{
+    public LinuxFactAttribute() { if (!OperatingSystem.IsLinux()) Skip = "needs Linux (xdg-open)"; }
+}
+
+public sealed class LinuxTheoryAttribute : TheoryAttribute
+{
+    public LinuxTheoryAttribute() { if (!OperatingSystem.IsLinux()) Skip = "needs Linux (xdg-open)"; }
 }
