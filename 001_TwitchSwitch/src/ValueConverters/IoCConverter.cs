@@ -9,7 +9,7 @@ using Twitch_Switch.Views;
 
 namespace Twitch_Switch.ValueConverters
 {
-    public class IoCConverter : BaseValueConverter<ApplicationPageValueConverter>
+    public class IoCConverter : BaseValueConverter<IoCConverter>
     {
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
