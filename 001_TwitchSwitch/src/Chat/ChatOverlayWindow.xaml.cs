@@ -60,6 +60,9 @@ namespace Twitch_Switch.Chat
             // corrected before the first show.
             EnsureOnScreen();
 
+            // The item look binds font size, background opacity, timestamp and platform marker
+            // to the settings.
+            DataContext = settings;
             ChatList.ItemsSource = _chat.Messages;
             _chat.Messages.CollectionChanged += Messages_CollectionChanged;
             settings.PropertyChanged += Settings_PropertyChanged;

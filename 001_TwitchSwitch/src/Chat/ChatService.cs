@@ -42,7 +42,7 @@ namespace Twitch_Switch.Chat
                 {
                     // Not awaited; asset loading and listening run in the background until the
                     // token is cancelled.
-                    _assets.LoadAsync(settings.AccessToken, TokenGenerator.ClientID.ID, token);
+                    _assets.LoadAsync(settings.AccessToken, Models.ClientID.ID, token);
                     new TwitchChatClient(_assets).ListenAsync(
                         username,
                         () => Settings.Default.AccessToken,
