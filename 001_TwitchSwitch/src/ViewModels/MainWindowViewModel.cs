@@ -40,6 +40,7 @@ using System.Windows.Media.Animation;
 using TwitchLib.Api;
 using Twitch_Switch.Internet;
 using Twitch_Switch.Remote;
+using ClientID = Twitch_Switch.Models.ClientID;
 
 namespace Twitch_Switch.ViewModels
 {
@@ -306,6 +307,7 @@ namespace Twitch_Switch.ViewModels
                     {
                         
                         OptionsPageViewModel.LoadScanLocations();
+                        LoadFilePath();
                     });
 
                 MainPageViewModel.LoadUserGamesCollection();
@@ -1052,6 +1054,8 @@ namespace Twitch_Switch.ViewModels
                     {
                         SetNewGame(BaseGamesItem);
                     }
+
+                    HandleNewProcess();
                 }
             }
             catch (WebException) { InternetCheck.Start(); }
