@@ -93,7 +93,7 @@ namespace Twitch_Switch
 
         /// <summary>
         /// The remote client keeps retrying until it connects, so the OBS connection does not
-        /// wait for it.
+        /// wait for it. The chat overlay opens after the main window, which stays the MainWindow.
         /// </summary>
         private static void StartBackground()
         {
@@ -103,6 +103,8 @@ namespace Twitch_Switch
             if (Settings.Default.ObsAutoConnect)
                 Run("ObsService.ConnectAsync", services.GetRequiredService<IObsService>().ConnectAsync(
                     Settings.Default.ObsHost, Settings.Default.ObsPort, services.GetRequiredService<IPasswordVault>().ObsPassword));
+
+            ChatOverlayHost.Start(services.GetRequiredService<IChatService>());
         }
 
         private static async void Run(string context, Task task)

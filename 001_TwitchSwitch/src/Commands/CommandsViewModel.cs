@@ -597,15 +597,15 @@ namespace Twitch_Switch.Commands
             // The events are attached after the client is returned, so a connect or join that
             // happens before that point is not seen. Each invocation replaces HostClient and
             // attaches fresh handlers.
-            HostClient = await MainWindowViewModel.TwitchHelixApi.ConnectChatClient("evnonixtv");
+            MainWindowViewModel.TwitchClient = HostClient = await MainWindowViewModel.TwitchHelixApi.ConnectChatClient("evnonixtv");
             HostClient.OnJoinedChannel += TwitchClient_OnJoinedChannel;
             HostClient.OnConnected += TwitchClient_OnConnected;
         }
 
         private static void TwitchClient_OnConnected(object sender, OnConnectedArgs e)
         {
-            // The join and the message go through MainWindowViewModel.TwitchClient, not the
-            // HostClient that raised the event.
+            // The join and the message go through MainWindowViewModel.TwitchClient, the client
+            // SendMessage connected.
             MainWindowViewModel.TwitchClient.JoinChannel("evnonixtv", false);
         }
 
