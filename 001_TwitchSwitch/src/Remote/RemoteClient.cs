@@ -51,6 +51,7 @@ namespace Twitch_Switch.Remote
 
             // Mirror manual OBS changes to the paired controllers (push, no polling)
             _obs.ReplayBufferStateChanged += async active => await ReportReplayBufferStateAsync(active);
+            _obs.CurrentSceneChanged += async (s, scene) => await ReportActiveSceneAsync(scene);
             _obs.StreamStateChanged += async (s, e) =>
             {
                 _lastStreaming = e?.OutputState?.IsActive ?? false;

@@ -47,7 +47,16 @@ namespace Twitch_Switch.ViewModels
         }
 
         public static ObservableCollection<BaseGamesModel>? GamesCollection { get; set; }
-        public static ObservableCollection<BaseGamesModel>? NewGamesCollection { get; set; }
+        private static ObservableCollection<BaseGamesModel>? _newGamesCollection;
+        /// <summary>
+        /// Replaced when NewGames.json is read again; StaticPropertyChanged lets bound views follow.
+        /// </summary>
+        public static ObservableCollection<BaseGamesModel>? NewGamesCollection
+        {
+            get => _newGamesCollection;
+            set { _newGamesCollection = value; StaticPropertyChanged?.Invoke(null, new System.ComponentModel.PropertyChangedEventArgs(nameof(NewGamesCollection))); }
+        }
+        public static event EventHandler<System.ComponentModel.PropertyChangedEventArgs>? StaticPropertyChanged;
         public static ObservableCollection<BaseGamesModel>? NewCollection { get; set; }
 
         public static bool GameExist { get; set; }
