@@ -50,11 +50,11 @@ public class OptionsModel : BaseViewModel
     { get { return Settings.Default.RunCommercial; } set { Settings.Default.RunCommercial = value; Notify(nameof(RunCommercial)); } }
 
     /// <summary>
-    /// Extra ad breaks per hour (Settings.CommercialRepeat). A change is passed on through Repeat,
-    /// so the break timer takes the new interval at once.
+    /// Extra ad breaks per hour (Settings.CommercialRepeat). While ad breaks run, a change is passed
+    /// on through Repeat, so the break timer takes the new interval at once.
     /// </summary>
     public int CommercialRepeat
-    { get { return Settings.Default.CommercialRepeat; } set { Settings.Default.CommercialRepeat = value; Notify(nameof(CommercialRepeat)); Repeat?.Invoke(value); } }
+    { get { return Settings.Default.CommercialRepeat; } set { Settings.Default.CommercialRepeat = value; Notify(nameof(CommercialRepeat)); if (RunCommercial) Repeat?.Invoke(value); } }
 
     public event Action<int>? Repeat;
 }

@@ -198,9 +198,11 @@ public partial class DashboardPageViewModel : BaseViewModel
     private string? _nowHosting;
     private static readonly SemaphoreSlim FollowedChannelsLock = new(1, 1);
 
+    private static bool TimersWired;
+
     /// <summary>
-    /// The timers are static but handlers are added per instance, so each new instance adds another
-    /// set of handlers, while Instance always points to the latest one.
+    /// The timers are static and their handlers work on Instance, which always points to the
+    /// latest instance, so the handlers are attached once for the whole process.
     /// </summary>
     public DashboardPageViewModel()
     {
@@ -208,9 +210,13 @@ public partial class DashboardPageViewModel : BaseViewModel
         UserTitleCollection = MainWindowViewModel.UserTitleCollection;
         RecentGamesPlayedCollection = MainPageViewModel.UserGamesCollection;
 
-        PreRollTimer.Elapsed += PreRollTimer_Elapsed;
-        SessionTimer.Elapsed += SessionTimer_Elapsed;
-        DashboardTimer.Elapsed += (_, _) => { LoadPropertys(); };
+        if (!TimersWired)
+        {
+            PreRollTimer.Elapsed += PreRollTimer_Elapsed;
+            SessionTimer.Elapsed += SessionTimer_Elapsed;
+            DashboardTimer.Elapsed += (_, _) => { Instance.LoadPropertys(); };
+            TimersWired = true;
+        }
         LoadPropertys();
     }
 

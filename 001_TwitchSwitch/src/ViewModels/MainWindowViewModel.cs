@@ -660,8 +660,8 @@ namespace Twitch_Switch.ViewModels
             LoadScanLocationsTask = Task.Run(() =>
             {
                 OptionsPageViewModel.LoadScanLocations();
+                LoadFilePath();
             });
-            _ = Task.Run(() => { LoadFilePath(); });
         }
 
         private async void MainWindowModel_NewProcess(object sender, EventArgs e)
@@ -1096,8 +1096,7 @@ namespace Twitch_Switch.ViewModels
                     }
                     Instance.ProductName = productName;
                     Instance.ApplicationFoundContent = "New application: " + Instance.ProductName;
-                    if (!string.IsNullOrWhiteSpace(Instance.ProductName))
-                        Instance.IsNewGame = true;
+                    Instance.IsNewGame = !string.IsNullOrWhiteSpace(Instance.ProductName);
                 }
             }
         }

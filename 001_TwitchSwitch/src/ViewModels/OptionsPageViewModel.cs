@@ -410,7 +410,7 @@ public class OptionsPageViewModel : BaseViewModel
         {
             // The value in the HKCU Run key makes Windows start the program at logon for the
             // current user only.
-            key.SetValue("Twitch Switch", System.Reflection.Assembly.GetExecutingAssembly().Location);
+            key.SetValue("Twitch Switch", Environment.ProcessPath);
         }
         OptionsModel.RunAtStartup = true;
     }
