@@ -51,6 +51,19 @@ namespace TwitchHelix
         public event Action<string>? Log;
         public event Action<string,Exception?>? Error;
 
+        /// <summary>
+        /// With TWITCHLIB_BASE_URL set (e.g. http://127.0.0.1:5200), a Twitch address keeps its path and
+        /// query and takes the variable's scheme, host and port; unset, it stays as it is.
+        /// </summary>
+        private static string TwitchAddress(string address)
+        {
+            var target = Environment.GetEnvironmentVariable("TWITCHLIB_BASE_URL");
+            if (string.IsNullOrWhiteSpace(target))
+                return address;
+            var to = new Uri(target);
+            return $"{to.Scheme}://{to.Authority}" + new Uri(address).PathAndQuery;
+        }
+
         protected virtual void OnLog(string error)
         {
             Log?.Invoke(error);
@@ -137,7 +150,7 @@ namespace TwitchHelix
             string responseJson = string.Empty;
             try
             {
-                using var request = new HttpRequestMessage(HttpMethod.Get, "https://id.twitch.tv/oauth2/validate");
+                using var request = new HttpRequestMessage(HttpMethod.Get, TwitchAddress("https://id.twitch.tv/oauth2/validate"));
                 request.Headers.Authorization = new AuthenticationHeaderValue("OAuth", token);
 
                 using var response = await _http.SendAsync(request);
@@ -179,7 +192,7 @@ namespace TwitchHelix
 
             try
             {
-                using var request = new HttpRequestMessage(HttpMethod.Get, "https://id.twitch.tv/oauth2/validate");
+                using var request = new HttpRequestMessage(HttpMethod.Get, TwitchAddress("https://id.twitch.tv/oauth2/validate"));
                 request.Headers.Authorization = new AuthenticationHeaderValue("OAuth", token);
 
                 using var response = await _http.SendAsync(request);
@@ -456,10 +469,10 @@ namespace TwitchHelix
 
             try
             {
-                var url =
+                var url = TwitchAddress(
                     $"https://api.twitch.tv/helix/clips" +
                     $"?broadcaster_id={UserId}" +
-                    $"&duration={duration.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}";
+                    $"&duration={duration.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}");
 
                 if (!string.IsNullOrWhiteSpace(title))
                     url += $"&title={Uri.EscapeDataString(title)}";

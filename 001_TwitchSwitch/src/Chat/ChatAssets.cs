@@ -67,7 +67,7 @@ namespace Twitch_Switch.Chat
           emoteTasks.Add(SevenTvAsync("https://7tv.io/v3/emote-sets/global", channel: false, ct));
           emoteTasks.Add(BttvAsync("https://api.betterttv.net/3/cached/emotes/global", channel: false, ct));
           emoteTasks.Add(FfzAsync("https://api.frankerfacez.com/v1/set/global", ct));
-          badgeTasks.Add(BadgesAsync("https://api.twitch.tv/helix/chat/badges/global", accessToken, clientId, ct));
+          badgeTasks.Add(BadgesAsync(ServerAddress.Twitch("https://api.twitch.tv/helix/chat/badges/global"), accessToken, clientId, ct));
         }
         // Loading the same channel again adds no requests. Switching channels adds the new sets on
         // top of the old ones, and nothing is removed.
@@ -76,7 +76,7 @@ namespace Twitch_Switch.Chat
           emoteTasks.Add(SevenTvAsync("https://7tv.io/v3/users/twitch/" + userId, channel: true, ct));
           emoteTasks.Add(BttvAsync("https://api.betterttv.net/3/cached/users/twitch/" + userId, channel: true, ct));
           emoteTasks.Add(FfzAsync("https://api.frankerfacez.com/v1/room/id/" + userId, ct));
-          badgeTasks.Add(BadgesAsync("https://api.twitch.tv/helix/chat/badges?broadcaster_id=" + userId,
+          badgeTasks.Add(BadgesAsync(ServerAddress.Twitch("https://api.twitch.tv/helix/chat/badges?broadcaster_id=" + userId),
             accessToken, clientId, ct));
           // The id is recorded before the fetches finish, so a failed channel fetch is not retried
           // for the same id.
@@ -103,7 +103,7 @@ namespace Twitch_Switch.Chat
 
     private static async Task<string> GetUserIdAsync(string accessToken, CancellationToken ct)
     {
-      using var request = new HttpRequestMessage(HttpMethod.Get, "https://id.twitch.tv/oauth2/validate");
+      using var request = new HttpRequestMessage(HttpMethod.Get, ServerAddress.Twitch("https://id.twitch.tv/oauth2/validate"));
       request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("OAuth", accessToken);
       using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
       // A rejected token yields null rather than an exception.

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Twitch_Switch.Helper;
 
 namespace Twitch_Switch.Chat
 {
@@ -20,10 +21,12 @@ namespace Twitch_Switch.Chat
             _assets = assets;
         }
 
-        /// <summary>Twitch's chat server.</summary>
-        public Uri ServerUri { get; set; } = new Uri("wss://irc-ws.chat.twitch.tv:443");
+        private const string TwitchChat = "wss://irc-ws.chat.twitch.tv:443";
+        private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(5);
 
-        public TimeSpan RetryDelay { get; set; } = TimeSpan.FromSeconds(5);
+        /// <summary>Twitch's chat server; with TWITCHLIB_BASE_URL set, its /irc (as the TwitchLib replacement's chat).</summary>
+        public Uri ServerUri { get; set; } =
+            new Uri(ServerAddress.Twitch(TwitchChat) is var moved && moved != TwitchChat ? moved + "/irc" : TwitchChat);
 
         /// <summary>
         /// Listens until cancelled. The token is read again for every connection, so a reconnect

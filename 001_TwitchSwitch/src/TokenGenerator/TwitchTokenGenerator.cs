@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Twitch_Switch.Helper;
 using Twitch_Switch.Logging;
 using Twitch_Switch.Models;
 using Twitch_Switch.Twitch;
@@ -80,8 +81,8 @@ public sealed class TwitchTokenGenerator : IDisposable
 
     // The scopes are joined with spaces and then escaped, so the separators go out as %20.
     var escaped = Uri.EscapeDataString(string.Join(' ', RequiredScopes));
-    _oAuthUrl =
-      $"https://id.twitch.tv/oauth2/authorize?client_id={_clientId}&redirect_uri={_redirectUri}&response_type=code&scope={escaped}";
+    _oAuthUrl = ServerAddress.Twitch(
+      $"https://id.twitch.tv/oauth2/authorize?client_id={_clientId}&redirect_uri={_redirectUri}&response_type=code&scope={escaped}");
 
     // Timer callbacks pass a null state. That makes RefreshToken validate first and only refresh
     // when the token is invalid.
@@ -164,7 +165,7 @@ public sealed class TwitchTokenGenerator : IDisposable
     if (string.IsNullOrWhiteSpace(_accessToken))
       return (false, false, null);
 
-    var request = new HttpRequestMessage(HttpMethod.Get, "https://id.twitch.tv/oauth2/validate");
+    var request = new HttpRequestMessage(HttpMethod.Get, ServerAddress.Twitch("https://id.twitch.tv/oauth2/validate"));
     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("OAuth", _accessToken);
 
     try
@@ -380,7 +381,7 @@ public sealed class TwitchTokenGenerator : IDisposable
 
   public async Task RevokeToken(string token)
   {
-    var url = "https://id.twitch.tv/oauth2/revoke";
+    var url = ServerAddress.Twitch("https://id.twitch.tv/oauth2/revoke");
     var values = new Dictionary<string, string>
     {
       { "client_id", _clientId },

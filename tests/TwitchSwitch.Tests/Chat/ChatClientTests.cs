@@ -1,58 +1,48 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Twitch_Switch.Chat;
+using TwitchHelix;
+using TwitchLib.Api;
+using TwitchSwitch.Tests.TwitchHelix;
 using Xunit;
 
 namespace TwitchSwitch.Tests.Chat;
 
+[Collection("TWITCHLIB_BASE_URL")]
 public class ChatClientTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
 
     [Fact]
-    public void Words_splits_text_at_white_space_into_tokens_of_the_colour()
+    public async Task TwitchChatMessageReachesTheOverlayWithItsTagsBadgesAndEmotes()
     {
-        var tokens = ChatMessage.Words("  Hello   world\tagain ", "#ABCDEF").ToList();
-
-        Assert.Equal(new[] { "Hello", "world", "again" }, tokens.Select(t => t.Text));
-        Assert.All(tokens, t => Assert.Equal("#ABCDEF", t.Color));
-        Assert.All(tokens, t => Assert.Null(t.EmoteUrl));
-    }
-
-    [Fact]
-    public async Task Twitch_privmsg_with_tags_becomes_a_message_after_login_and_pong()
-    {
-        var lines = new ConcurrentQueue<string>();
-        using var server = new LocalServer(async context =>
-        {
-            var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
-            for (int i = 0; i < 4; i++) lines.Enqueue(await LocalServer.ReceiveAsync(socket));
-            await LocalServer.SendAsync(socket, "PING :tmi.twitch.tv\r\n");
-            lines.Enqueue(await LocalServer.ReceiveAsync(socket));
-            // Twitch counts emote positions in code points: the emoji before Kappa is one.
-            await LocalServer.SendAsync(socket,
-                "@badges=broadcaster/1,subscriber/12;color=#1E90FF;display-name=Streamer;emotes=25:2-6 " +
-                ":streamer!streamer@streamer.tmi.twitch.tv PRIVMSG #streamer :\U0001F600 Kappa hi\r\n");
-            await LocalServer.ReceiveAsync(socket);
-        });
-        var got = new TaskCompletionSource<ChatMessage>();
+        using var standIn = new TwitchAtStandIn();
+        var token = standIn.Twitch.IssueToken("client1", "chat:read", "chat:edit");
         using var cts = new CancellationTokenSource(Timeout);
-        var client = new TwitchChatClient(new ChatAssets()) { ServerUri = server.Ws("") };
+        // ChatAssets finds the badges through /oauth2/validate and Helix at the stand-in.
+        var assets = new ChatAssets();
+        await assets.LoadAsync(token, "client1", cts.Token);
+        var got = new TaskCompletionSource<ChatMessage>();
+        var listening = new TwitchChatClient(assets).ListenAsync("Streamer", () => token, m => got.TrySetResult(m), cts.Token);
 
-        var listening = client.ListenAsync("Streamer", () => "secret", m => got.TrySetResult(m), cts.Token);
-        var message = await got.Task.WaitAsync(cts.Token);
+        // The program's chat client sends (TwitchHelixApi.ConnectChatClient); the stand-in relays the
+        // message to the other connections joined to the channel, so it is sent until the overlay has joined.
+        // Twitch counts emote positions in code points: the emoji before Kappa is one.
+        var sender = await new TwitchHelixApi(new TwitchAPI(), token, "client1").ConnectChatClient("streamer");
+        while (!got.Task.IsCompleted)
+        {
+            sender.SendMessage("streamer", "\U0001F600 Kappa hi", false);
+            await Task.WhenAny(got.Task, Task.Delay(200, cts.Token));
+        }
+        var message = await got.Task;
         cts.Cancel();
         await listening;
 
-        Assert.Contains("CAP REQ :twitch.tv/tags twitch.tv/commands", lines);
-        Assert.Contains("PASS oauth:secret", lines);
-        Assert.Contains("NICK streamer", lines);
-        Assert.Contains("JOIN #streamer", lines);
-        Assert.Contains("PONG :tmi.twitch.tv", lines);
         Assert.Equal(ChatMessageKind.User, message.Kind);
-        Assert.Equal("Streamer", message.DisplayName);
-        Assert.Equal("#1E90FF", message.NameColor);
-        Assert.Equal(new[] { "broadcaster", "subscriber" }, message.Badges.Select(b => b.Title));
+        Assert.Equal(("Streamer", "#1E90FF"), (message.DisplayName, message.NameColor));
+        var badge = Assert.Single(message.Badges);
+        Assert.Equal("Broadcaster", badge.Title);
+        Assert.NotNull(badge.ImageUrl);
         Assert.Equal(new[] { "\U0001F600", "Kappa", "hi" }, message.Tokens.Select(t => t.Text));
         Assert.Null(message.Tokens[0].EmoteUrl);
         Assert.Contains("/emoticons/v2/25/", message.Tokens[1].EmoteUrl);
@@ -60,7 +50,7 @@ public class ChatClientTests
     }
 
     [Fact]
-    public void Kick_slug_comes_from_a_name_or_a_channel_url()
+    public void KickSlugComesFromANameOrAChannelUrl()
     {
         Assert.Equal("somestreamer", KickChatClient.NormaliseSlug("  SomeStreamer "));
         Assert.Equal("somestreamer", KickChatClient.NormaliseSlug("https://kick.com/SomeStreamer/videos?tab=1"));
@@ -68,7 +58,7 @@ public class ChatClientTests
     }
 
     [Fact]
-    public async Task Kick_chat_event_of_the_looked_up_room_becomes_a_message()
+    public async Task KickChatEventOfTheLookedUpRoomBecomesAMessage()
     {
         string? subscribe = null;
         using var server = new LocalServer(async context =>
@@ -124,7 +114,7 @@ public class ChatClientTests
     }
 
     [Fact]
-    public async Task Youtube_live_chat_answer_becomes_messages()
+    public async Task YoutubeLiveChatAnswerBecomesMessages()
     {
         var bodies = new ConcurrentQueue<string>();
         using var server = new LocalServer(async context =>

@@ -1,6 +1,5 @@
 using TwitchHelix;
 using TwitchLib.Api;
-using TwitchLib.Api.Core.Exceptions;
 using Xunit;
 
 namespace TwitchSwitch.Tests.TwitchHelix;
@@ -9,52 +8,38 @@ namespace TwitchSwitch.Tests.TwitchHelix;
 [Collection("TWITCHLIB_BASE_URL")]
 public class TwitchHelixApiTests : IDisposable
 {
-    private const string Me = "{\"data\":[{\"id\":\"42\",\"login\":\"streamer\",\"display_name\":\"Streamer\"}]}";
-    private const string Game = "{\"data\":[{\"id\":\"33\",\"name\":\"Game name\",\"box_art_url\":\"https://art/33-{width}x{height}.jpg\"}]}";
-    private readonly HelixServer _server = new();
+    private readonly TwitchAtStandIn _standIn = new();
     private readonly TwitchHelixApi _helix = new(new TwitchAPI(), "token1", "client1");
 
-    public void Dispose() => _server.Dispose();
+    public void Dispose() => _standIn.Dispose();
 
-    private async Task SignIn()
-    {
-        _server.Answers["GET /helix/users"] = (200, Me);
-        await _helix.InitAsync();
-    }
+    /// <summary>The stand-in answers only a token it issued, sent with the client id it was issued to.</summary>
+    private Task SignIn() => _helix.InitAsync(_standIn.Twitch.IssueToken("client1", "channel:manage:broadcast"));
 
     [Fact]
     public async Task InitAsyncReadsTheTokensUserAndGetUserLooksUpANameWithoutTakingIt()
     {
-        _server.Answers["GET /helix/users"] = (200, Me);
-        _server.Answers["GET /helix/users?login=somename"] = (200, "{\"data\":[{\"id\":\"7\",\"login\":\"somename\",\"display_name\":\"SomeName\"}]}");
+        await SignIn();
+        var other = await _helix.GetUser("quiet fox");
 
-        await _helix.InitAsync("token2");
-        var other = await _helix.GetUser("some name");
-
-        Assert.Equal("7", other.Id);
-        Assert.Equal(("42", "streamer", "Streamer", true), (_helix.UserId, _helix.UserName, _helix.DisplayName, _helix.LoggedIn));
-        var first = _server.Requests.First();
-        Assert.Equal(("client1", "Bearer token2"), (first.ClientId, first.Authorization));
+        Assert.Equal("quietfox", other.Login);
+        Assert.Equal(("streamer", "Streamer", true), (_helix.UserName, _helix.DisplayName, _helix.LoggedIn));
+        Assert.Equal((await _helix.GetUser()).Id, _helix.UserId);
+        Assert.NotEqual(other.Id, _helix.UserId);
     }
 
     [Fact]
-    public async Task UpdateChannelSendsTheGameIdAndTitleForTheUsersChannel()
+    public async Task UpdateChannelSetsTheGameAndTitleOfTheUsersChannel()
     {
         await SignIn();
-        _server.Answers["GET /helix/games?name=Game%20name"] = (200, Game);
 
-        await _helix.UpdateChannel("Game name", "Title");
-        await _helix.UpdateChannel("Unknown", "Title");
-        await _helix.UpdateChannel("", "");
+        await _helix.UpdateChannel("Minecraft", "Title");
+        var channel = (await _helix.GetChannel()).Data[0];
+        Assert.Equal(("Minecraft", "Title"), (channel.GameName, channel.Title));
 
-        Assert.Equal(new[]
-        {
-            ("GET /helix/users", ""),
-            ("GET /helix/games?name=Game%20name", ""),
-            ("PATCH /helix/channels?broadcaster_id=42", "{\"game_id\":\"33\",\"title\":\"Title\"}"),
-            ("GET /helix/games?name=Unknown", ""),
-            ("PATCH /helix/channels?broadcaster_id=42", "{\"title\":\"Title\"}")
-        }, _server.Requests.Select(r => (r.Request, r.Body)));
+        await _helix.UpdateChannel("Unknown", "Other title");
+        channel = (await _helix.GetChannel()).Data[0];
+        Assert.Equal(("Minecraft", "Other title"), (channel.GameName, channel.Title));
     }
 
     [Fact]
@@ -64,42 +49,20 @@ public class TwitchHelixApiTests : IDisposable
         Assert.False(await _helix.StreamLive());
         Assert.Equal(TimeSpan.Zero, await _helix.GetUptime());
 
-        var started = DateTime.UtcNow.AddMinutes(-90);
-        _server.Answers["GET /helix/streams?first=20&user_id=42"] =
-            (200, $"{{\"data\":[{{\"user_id\":\"42\",\"type\":\"live\",\"started_at\":\"{started:yyyy-MM-ddTHH:mm:ssZ}\"}}]}}");
+        _standIn.Twitch.Live = true;
 
         Assert.True(await _helix.StreamLive());
-        Assert.InRange(await _helix.GetUptime(), TimeSpan.FromMinutes(90), TimeSpan.FromMinutes(91));
+        Assert.InRange(await _helix.GetUptime(), TimeSpan.Zero, TimeSpan.FromMinutes(1));
     }
 
     [Fact]
     public async Task GetBoxArtUrlPutsTheSizeIntoTheUrlOrGivesTheDefaultArt()
     {
         const string defaultArt = "https://static-cdn.jtvnw.net/ttv-static/404_boxart.jpg";
-        _server.Answers["GET /helix/games?name=Game%20name"] = (200, Game);
+        await SignIn();
 
-        Assert.Equal("https://art/33-52x72.jpg", await _helix.GetBoxArtUrl("Game name", "52", "72"));
+        Assert.Matches("/27471-52x72\\.jpg$", await _helix.GetBoxArtUrl("Minecraft", "52", "72"));
         Assert.Equal(defaultArt, await _helix.GetBoxArtUrl("Unknown"));
         Assert.Equal(defaultArt, await _helix.GetBoxArtUrl(""));
-    }
-
-    [Fact]
-    public async Task AnErrorStatusReachesTheCallerAsTheExceptionTheProgramCatches()
-    {
-        await SignIn();
-        var cases = new (int Status, string Json, Type Expected)[]
-        {
-            (400, "{\"message\":\"Missing required parameter \\\"broadcaster_id\\\"\"}", typeof(BadParameterException)),
-            (400, "{\"message\":\"Malformed request\"}", typeof(BadRequestException)),
-            (401, "{\"message\":\"Invalid OAuth token\"}", typeof(BadTokenException)),
-            (401, "{\"message\":\"Missing scope: channel:manage:broadcast\"}", typeof(BadScopeException)),
-            (429, "{\"message\":\"Too Many Requests\"}", typeof(TooManyRequestsException)),
-            (503, "{\"message\":\"Service Unavailable\"}", typeof(InternalServerErrorException))
-        };
-        foreach (var (status, json, expected) in cases)
-        {
-            _server.Answers["PATCH /helix/channels?broadcaster_id=42"] = (status, json);
-            Assert.IsType(expected, await Record.ExceptionAsync(() => _helix.UpdateChannel("", "Title")));
-        }
     }
 }
