@@ -1,5 +1,5 @@
 // A stand-in for OBS Studio, written for Twitch Switch's tests and tries; it is not OBS and shows
-// nothing. A small obs-websocket 5 server on 127.0.0.1 that keeps a few scenes, scene items and
+// nothing. A small obs-websocket 5 server on 127.0.0.1 and localhost that keeps a few scenes, scene items and
 // inputs and the stream, record and replay buffer states in memory, answers the requests Twitch
 // Switch sends from that state, changes it on the set/toggle requests and sends the matching events.
 // With a password set it checks the Identify authentication as OBS does (closing with 4009).
@@ -74,6 +74,7 @@ public sealed class ObsServer : IDisposable
         }
         Port = port;
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _listener.Prefixes.Add($"http://localhost:{port}/");
         _listener.Start();
         _ = AcceptAsync();
     }

@@ -14,8 +14,9 @@ namespace Twitch_Switch.Pages
         /// </summary>
         public EditPage(UserGames item)
         {
-            InitializeComponent();
+            // The view model replaces the category search list, so it is made before the bindings read it.
             DataContext = new EditPageViewModel(item);
+            InitializeComponent();
         }
 
         /// <summary>

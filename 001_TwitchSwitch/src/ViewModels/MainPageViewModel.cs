@@ -31,7 +31,14 @@ public class MainPageViewModel : BaseViewModel
     public static ObservableCollection<UserGames> UserGamesCollection { get; } = [];
 
     //? Main Promotions collection
-    public static ObservableCollection<PromotionModel> PromoCollection { get; set; } = [];
+    // Replaced by the promotion timer; StaticPropertyChanged lets the promotions page follow.
+    private static ObservableCollection<PromotionModel> _promoCollection = [];
+    public static ObservableCollection<PromotionModel> PromoCollection
+    {
+        get => _promoCollection;
+        set { _promoCollection = value; StaticPropertyChanged?.Invoke(null, new System.ComponentModel.PropertyChangedEventArgs(nameof(PromoCollection))); }
+    }
+    public static event EventHandler<System.ComponentModel.PropertyChangedEventArgs>? StaticPropertyChanged;
 
     public MainPageViewModel()
     {

@@ -243,6 +243,9 @@ namespace Twitch_Switch.ViewModels
                     TwitchHelixApi   = twitchApiService.Helix;
                     twitchApiService.Log   += TwitchHelixApi_Log;
                     twitchApiService.Error += TwitchHelixApi_Error;
+
+                    if (!string.IsNullOrWhiteSpace(Properties.Settings.Default.AccessToken))
+                        _ = Task.Run(async () => { try { await twitchApiService.InitAsync(); } catch (Exception ex) { Error.NewError("TwitchApiService.InitAsync", ex); } });
                 }
                 else
                 {
@@ -689,11 +692,13 @@ namespace Twitch_Switch.ViewModels
                 {
                     Instance.Status = "Not connected! Options => Login to connect with your twitch account";
                     // With no token the timer retries every 5 s, so a login done in Options is
-                    // picked up quickly. Once a token exists, the next call sets the slower 60 s
-                    // poll.
+                    // picked up quickly. Once a token exists, the next call sets the slower poll
+                    // (the saved interval, else 60 s).
                     TwitchStatusTimer.Interval = 5000;
                     return;
                 }
+                // The Options page saves the interval in seconds; with none saved it stays 60 s.
+                _twitchStatusInterval = int.TryParse(Properties.Settings.Default.StatusUpdateInterval, out var seconds) && seconds > 0 ? seconds * 1000 : 60000;
                 TwitchStatusTimer.Interval = _twitchStatusInterval;
                 if (!InternetCheck.IsConnected)
                     return;
@@ -1292,7 +1297,7 @@ namespace Twitch_Switch.ViewModels
                 catch (Exception) { }
             }
 
-            // The interval is exactly 60000 only after GetStatus has seen an access token. While
+            // The interval is the logged-in poll only after GetStatus has seen an access token. While
             // logged out it is 2000 or 5000, so usage is reported only for a logged-in user.
             if (TwitchStatusTimer.Interval == _twitchStatusInterval)
                 AddOnlineUser();
