@@ -36,20 +36,15 @@ namespace AutoUpdaterDotNET
         public static bool RunUpdateAsAdmin { get; set; }
         public static bool ShowSkipButton { get; set; }
         public static bool ShowRemindLaterButton { get; set; }
-        /// <summary>When set, Start returns only after CheckForUpdateEvent was raised.</summary>
+        /// <summary>Set false by the program; Start never waits for the check.</summary>
         public static bool Synchronous { get; set; }
         public static bool ReportErrors { get; set; }
 
         public static event Action<UpdateInfoEventArgs> CheckForUpdateEvent;
         public static event Action ApplicationExitEvent;
 
-        /// <summary>Checks the feed at appCast; the event is raised on the caller's context (the UI thread)
-        /// unless Synchronous is set.</summary>
-        public static void Start(string appCast)
-        {
-            if (Synchronous) Task.Run(() => Check(appCast)).GetAwaiter().GetResult();
-            else _ = Check(appCast);
-        }
+        /// <summary>Checks the feed at appCast; the event is raised on the caller's context (the UI thread).</summary>
+        public static void Start(string appCast) => _ = Check(appCast);
 
         private static async Task Check(string appCast)
         {

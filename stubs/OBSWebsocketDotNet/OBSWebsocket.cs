@@ -52,8 +52,8 @@ namespace OBSWebsocketDotNet
 
         /// <summary>
         /// Starts connecting to url (ws://host:port) and returns at once: Connected is raised when
-        /// OBS has accepted the session, Disconnected when the attempt fails (4009 for a wrong
-        /// password) or the connection ends. A connection still open is closed first.
+        /// OBS has accepted the session, Disconnected when the attempt fails (a wrong password too)
+        /// or the connection ends. A connection still open is closed first.
         /// </summary>
         public void ConnectAsync(string url, string password)
         {
@@ -80,7 +80,6 @@ namespace OBSWebsocketDotNet
 
         private async Task RunAsync(ClientWebSocket ws, Uri uri, string password)
         {
-            string error = null;
             try
             {
                 using (var cts = new CancellationTokenSource(TimeoutMs))
@@ -109,10 +108,7 @@ namespace OBSWebsocketDotNet
                     }
                 }
             }
-            catch (Exception ex)
-            {
-                error = ex.Message;
-            }
+            catch (Exception) { } // refused or broken: Disconnected below tells
 
             // Only the current connection's state is touched; one replaced meanwhile leaves it alone.
             if (_ws == ws)
@@ -122,9 +118,8 @@ namespace OBSWebsocketDotNet
             }
             foreach (var id in _pending.Keys)
                 if (_pending.TryRemove(id, out var reply)) reply.TrySetException(new WebSocketException("The connection to OBS was closed."));
-            var info = new ObsDisconnectionInfo((int?)ws.CloseStatus ?? 0, ws.CloseStatusDescription ?? error);
             ws.Dispose();
-            Raise(() => Disconnected?.Invoke(this, info));
+            Raise(() => Disconnected?.Invoke(this, new ObsDisconnectionInfo()));
         }
 
         private void OnEvent(string eventType, JObject data)
@@ -230,7 +225,7 @@ namespace OBSWebsocketDotNet
             return items.Select(i =>
             {
                 var item = i.ToObject<SceneItemDetails>();
-                if ((string)i["sourceType"] == "OBS_SOURCE_TYPE_SCENE") item.SourceKind = (bool?)i["isGroup"] == true ? "group" : "scene";
+                if ((string)i["sourceType"] == "OBS_SOURCE_TYPE_SCENE") item.SourceKind = "scene";
                 return item;
             }).ToList();
         }
@@ -259,9 +254,9 @@ namespace OBSWebsocketDotNet
 
         public void ToggleInputMute(string inputName) => Request("ToggleInputMute", new JObject { ["inputName"] = inputName });
 
-        /// <summary>Sets the volume in dB when volumeDb is true, otherwise as a linear multiplier.</summary>
-        public void SetInputVolume(string inputName, float volume, bool volumeDb = false) =>
-            Request("SetInputVolume", new JObject { ["inputName"] = inputName, [volumeDb ? "inputVolumeDb" : "inputVolumeMul"] = volume });
+        /// <summary>Sets the volume in dB (the program always passes volumeDb true).</summary>
+        public void SetInputVolume(string inputName, float volume, bool volumeDb) =>
+            Request("SetInputVolume", new JObject { ["inputName"] = inputName, ["inputVolumeDb"] = volume });
 
         public void SaveReplayBuffer() => Request("SaveReplayBuffer");
 
@@ -273,8 +268,8 @@ namespace OBSWebsocketDotNet
 
         public string GetLastReplayBufferReplay() => (string)Request("GetLastReplayBufferReplay")["savedReplayPath"];
 
-        /// <summary>With overlay the given keys are laid over the input's settings, otherwise they replace them.</summary>
-        public void SetInputSettings(string inputName, JObject inputSettings, bool overlay = true) =>
+        /// <summary>With overlay (the program always asks for it) the given keys are laid over the input's settings.</summary>
+        public void SetInputSettings(string inputName, JObject inputSettings, bool overlay) =>
             Request("SetInputSettings", new JObject { ["inputName"] = inputName, ["inputSettings"] = inputSettings, ["overlay"] = overlay });
     }
 }

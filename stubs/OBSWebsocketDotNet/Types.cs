@@ -126,18 +126,8 @@ namespace OBSWebsocketDotNet.Types.Events
 
 namespace OBSWebsocketDotNet.Communication
 {
-    /// <summary>
-    /// Why a connection ended: the websocket close code (obs-websocket sends 4009 for a wrong
-    /// password) and its reason, or the error that broke the connection.
-    /// </summary>
+    /// <summary>The Disconnected event's arguments (the program reads none).</summary>
     public class ObsDisconnectionInfo : EventArgs
     {
-        public ObsDisconnectionInfo(int closeCode, string reason)
-        {
-            ObsCloseCode = closeCode;
-            DisconnectReason = reason;
-        }
-        public int ObsCloseCode { get; }
-        public string DisconnectReason { get; }
     }
 }

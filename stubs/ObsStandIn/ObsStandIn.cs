@@ -135,11 +135,11 @@ public sealed class ObsServer : IDisposable
                 }
                 else if (op == 6 && session.Identified)
                 {
-                    var events = new List<(string Type, int Intent, JObject Data)>();
+                    var events = new List<(string Type, JObject Data)>();
                     JObject response;
                     lock (_lock) response = Answer(d, events);
                     await SendAsync(session, 7, response);
-                    foreach (var e in events) await BroadcastAsync(e.Type, e.Intent, e.Data);
+                    foreach (var e in events) await BroadcastAsync(e.Type, e.Data);
                 }
                 else
                 {
@@ -157,13 +157,13 @@ public sealed class ObsServer : IDisposable
         }
     }
 
-    private async Task BroadcastAsync(string type, int intent, JObject data)
+    private async Task BroadcastAsync(string type, JObject data)
     {
         Session[] targets;
         lock (_lock) targets = _sessions.Where(s => s.Identified).ToArray();
         foreach (var session in targets)
         {
-            try { await SendAsync(session, 5, new JObject { ["eventType"] = type, ["eventIntent"] = intent, ["eventData"] = data }); }
+            try { await SendAsync(session, 5, new JObject { ["eventType"] = type, ["eventData"] = data }); }
             catch (Exception) { } // that client is gone
         }
     }
@@ -192,12 +192,12 @@ public sealed class ObsServer : IDisposable
     private static string Sha256Base64(string text) => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
     /// <summary>Builds the RequestResponse for a Request and collects the events it causes.</summary>
-    private JObject Answer(JObject d, List<(string Type, int Intent, JObject Data)> events)
+    private JObject Answer(JObject d, List<(string Type, JObject Data)> events)
     {
         var type = (string)d["requestType"];
         var q = d["requestData"] as JObject ?? new JObject();
         var status = new JObject { ["result"] = true, ["code"] = 100 };
-        var response = new JObject { ["requestType"] = type, ["requestId"] = d["requestId"], ["requestStatus"] = status };
+        var response = new JObject { ["requestId"] = d["requestId"], ["requestStatus"] = status };
         try
         {
             if (Handle(type, q, events) is JObject data) response["responseData"] = data;
@@ -211,38 +211,32 @@ public sealed class ObsServer : IDisposable
         return response;
     }
 
-    private JObject Handle(string type, JObject q, List<(string Type, int Intent, JObject Data)> events)
+    private JObject Handle(string type, JObject q, List<(string Type, JObject Data)> events)
     {
-        const int Scenes = 4, Inputs = 8, Outputs = 64, SceneItems = 128; // event intents (EventSubscription bits)
         switch (type)
         {
             case "GetSceneList":
-                return new JObject
-                {
-                    ["currentProgramSceneName"] = _program,
-                    ["currentPreviewSceneName"] = null,
-                    ["scenes"] = new JArray(_scenes.Select((s, i) => new JObject { ["sceneIndex"] = i, ["sceneName"] = s.Name }))
-                };
+                return new JObject { ["scenes"] = new JArray(_scenes.Select(s => new JObject { ["sceneName"] = s.Name })) };
             case "GetCurrentProgramScene":
                 return new JObject { ["currentProgramSceneName"] = _program };
             case "SetCurrentProgramScene":
             {
                 var scene = FindScene(q);
-                if (scene.Name != _program) events.Add(("CurrentProgramSceneChanged", Scenes, new JObject { ["sceneName"] = _program = scene.Name }));
+                if (scene.Name != _program) events.Add(("CurrentProgramSceneChanged", new JObject { ["sceneName"] = _program = scene.Name }));
                 return null;
             }
             case "GetStreamStatus":
                 return new JObject { ["outputActive"] = _streaming };
             case "ToggleStream":
                 _streaming = !_streaming;
-                events.Add(("StreamStateChanged", Outputs, OutputState(_streaming)));
-                return new JObject { ["outputActive"] = _streaming };
+                events.Add(("StreamStateChanged", OutputState(_streaming)));
+                return null;
             case "GetRecordStatus":
                 return new JObject { ["outputActive"] = _recording, ["outputPaused"] = false };
             case "ToggleRecord":
                 _recording = !_recording;
-                events.Add(("RecordStateChanged", Outputs, OutputState(_recording)));
-                return new JObject { ["outputActive"] = _recording };
+                events.Add(("RecordStateChanged", OutputState(_recording)));
+                return null;
             case "GetSceneItemList":
                 return new JObject { ["sceneItems"] = new JArray(FindScene(q).Items.Select(ItemInfo)) };
             case "GetSceneItemEnabled":
@@ -253,7 +247,7 @@ public sealed class ObsServer : IDisposable
                 var item = FindItem(scene, q);
                 var enabled = (bool?)q["sceneItemEnabled"] ?? throw Missing("sceneItemEnabled");
                 if (item.Enabled != enabled)
-                    events.Add(("SceneItemEnableStateChanged", SceneItems, new JObject { ["sceneName"] = scene.Name, ["sceneItemId"] = item.Id, ["sceneItemEnabled"] = item.Enabled = enabled }));
+                    events.Add(("SceneItemEnableStateChanged", new JObject { ["sceneName"] = scene.Name, ["sceneItemId"] = item.Id, ["sceneItemEnabled"] = item.Enabled = enabled }));
                 return null;
             }
             case "SetSceneItemIndex":
@@ -263,15 +257,10 @@ public sealed class ObsServer : IDisposable
                 var index = (int?)q["sceneItemIndex"] ?? throw Missing("sceneItemIndex");
                 scene.Items.Remove(item);
                 scene.Items.Insert(Math.Clamp(index, 0, scene.Items.Count), item);
-                events.Add(("SceneItemListReindexed", SceneItems, new JObject
-                {
-                    ["sceneName"] = scene.Name,
-                    ["sceneItems"] = new JArray(scene.Items.Select((it, i) => new JObject { ["sceneItemId"] = it.Id, ["sceneItemIndex"] = i }))
-                }));
                 return null;
             }
             case "GetInputList":
-                return new JObject { ["inputs"] = new JArray(_inputs.Select(i => new JObject { ["inputName"] = i.Key, ["inputKind"] = i.Value.Kind, ["unversionedInputKind"] = i.Value.Kind })) };
+                return new JObject { ["inputs"] = new JArray(_inputs.Select(i => new JObject { ["inputName"] = i.Key })) };
             case "GetSpecialInputs":
                 return JObject.FromObject(_special);
             case "GetInputMute":
@@ -282,31 +271,23 @@ public sealed class ObsServer : IDisposable
                 var input = FindInput(q, true);
                 var muted = type == "ToggleInputMute" ? !input.Muted : (bool?)q["inputMuted"] ?? throw Missing("inputMuted");
                 if (input.Muted != muted)
-                    events.Add(("InputMuteStateChanged", Inputs, new JObject { ["inputName"] = q["inputName"], ["inputMuted"] = input.Muted = muted }));
-                return type == "ToggleInputMute" ? new JObject { ["inputMuted"] = muted } : null;
+                    events.Add(("InputMuteStateChanged", new JObject { ["inputName"] = q["inputName"], ["inputMuted"] = input.Muted = muted }));
+                return null;
             }
             case "GetInputVolume":
-            {
-                var input = FindInput(q, true);
-                return new JObject { ["inputVolumeMul"] = Math.Pow(10, input.VolumeDb / 20), ["inputVolumeDb"] = input.VolumeDb };
-            }
+                return new JObject { ["inputVolumeDb"] = FindInput(q, true).VolumeDb };
             case "SetInputVolume":
             {
                 var input = FindInput(q, true);
-                var db = (double?)q["inputVolumeDb"]
-                    ?? ((double?)q["inputVolumeMul"] is double mul ? (mul > 0 ? 20 * Math.Log10(mul) : -100) : throw Missing("inputVolumeDb"));
+                var db = (double?)q["inputVolumeDb"] ?? throw Missing("inputVolumeDb");
                 if (input.VolumeDb != db)
-                    events.Add(("InputVolumeChanged", Inputs, new JObject { ["inputName"] = q["inputName"], ["inputVolumeMul"] = Math.Pow(10, db / 20), ["inputVolumeDb"] = input.VolumeDb = db }));
+                    events.Add(("InputVolumeChanged", new JObject { ["inputName"] = q["inputName"], ["inputVolumeDb"] = input.VolumeDb = db }));
                 return null;
             }
             case "SetInputSettings":
-            {
-                var input = FindInput(q, false);
-                var settings = q["inputSettings"] as JObject ?? throw Missing("inputSettings");
-                if ((bool?)q["overlay"] ?? true) input.Settings.Merge(settings);
-                else input.Settings = settings;
+                // The program always asks for overlay: the given keys are laid over the settings.
+                FindInput(q, false).Settings.Merge(q["inputSettings"] as JObject ?? throw Missing("inputSettings"));
                 return null;
-            }
             case "GetReplayBufferStatus":
                 return new JObject { ["outputActive"] = _replayBuffer };
             case "StartReplayBuffer":
@@ -315,14 +296,13 @@ public sealed class ObsServer : IDisposable
                 var start = type == "StartReplayBuffer";
                 if (_replayBuffer == start) throw start ? new RequestFailed(500, "The replay buffer is already active.") : NotRunning();
                 _replayBuffer = start;
-                events.Add(("ReplayBufferStateChanged", Outputs, OutputState(start)));
+                events.Add(("ReplayBufferStateChanged", OutputState(start)));
                 return null;
             }
             case "SaveReplayBuffer":
                 if (!_replayBuffer) throw NotRunning();
                 // Nothing is recorded; the path is only remembered for GetLastReplayBufferReplay.
                 _lastReplay = Path.Combine(Path.GetTempPath(), $"Replay {DateTime.Now:yyyy-MM-dd HH-mm-ss}.mkv");
-                events.Add(("ReplayBufferSaved", Outputs, new JObject { ["savedReplayPath"] = _lastReplay }));
                 return null;
             case "GetLastReplayBufferReplay":
                 if (!_replayBuffer) throw NotRunning();
@@ -332,22 +312,17 @@ public sealed class ObsServer : IDisposable
         }
     }
 
-    private static JObject OutputState(bool active) =>
-        new() { ["outputActive"] = active, ["outputState"] = active ? "OBS_WEBSOCKET_OUTPUT_STARTED" : "OBS_WEBSOCKET_OUTPUT_STOPPED" };
+    private static JObject OutputState(bool active) => new() { ["outputActive"] = active };
 
-    private JObject ItemInfo(Item item, int index)
+    private JObject ItemInfo(Item item)
     {
         var isScene = _scenes.Exists(s => s.Name == item.Source);
         return new JObject
         {
             ["sceneItemId"] = item.Id,
-            ["sceneItemIndex"] = index,
             ["sourceName"] = item.Source,
             ["sourceType"] = isScene ? "OBS_SOURCE_TYPE_SCENE" : "OBS_SOURCE_TYPE_INPUT",
-            ["inputKind"] = isScene ? null : _inputs[item.Source].Kind,
-            ["isGroup"] = isScene ? false : null,
-            ["sceneItemEnabled"] = item.Enabled,
-            ["sceneItemLocked"] = false
+            ["inputKind"] = isScene ? null : _inputs[item.Source].Kind
         };
     }
 

@@ -5,7 +5,6 @@ using Twitch_Switch.Remote;
 using Twitch_Switch.Properties;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using Twitch_Switch.Pages;
@@ -147,18 +146,6 @@ namespace Twitch_Switch.OBS
             Obs.SetInputMute(input.Name, !isChecked);
         }
 
-        private void AudioVolume_Changed(object sender, DataTransferEventArgs e)
-        {
-            // SourceUpdated: raised when the slider writes a new volume, not when an OBS event
-            // moves it, so OBS's own changes are not sent back.
-            if (((FrameworkElement)sender).DataContext is not ObsAudioInput input)
-            {
-                return;
-            }
-
-            Obs.SetInputVolumeDb(input.Name, input.VolumeDb);
-        }
-
         private void SourcesList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // Screen-independent position relative to the window root, compared against later
@@ -275,7 +262,5 @@ namespace Twitch_Switch.OBS
         private bool _muted;
         /// <summary>The page's check box is checked for an input that is heard.</summary>
         public bool Unmuted => !Muted;
-        [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-        private float _volumeDb;
     }
 }

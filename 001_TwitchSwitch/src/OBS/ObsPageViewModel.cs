@@ -57,10 +57,6 @@ namespace Twitch_Switch.OBS
             {
                 foreach (var input in vm.AudioInputs.Where(i => i.Name == e.inputName)) input.Muted = e.muted;
             });
-            obs.InputVolumeChanged += (_, e) => OnUi(vm =>
-            {
-                foreach (var input in vm.AudioInputs.Where(i => i.Name == e.inputName)) input.VolumeDb = e.volumeDb;
-            });
             obs.AudioInputsChanged += (_, _) => OnUi(vm => vm.RefreshAudioInputs());
         }
 
@@ -118,7 +114,7 @@ namespace Twitch_Switch.OBS
             if (obs is null) return;
             AudioInputs.Clear();
             foreach (var input in obs.GetAudioInputs())
-                AudioInputs.Add(new ObsAudioInput { Name = input.InputName, Muted = obs.GetInputMute(input.InputName), VolumeDb = obs.GetInputVolumeDb(input.InputName) });
+                AudioInputs.Add(new ObsAudioInput { Name = input.InputName, Muted = obs.GetInputMute(input.InputName) });
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using System.Windows.Input;
 using Twitch_Switch.ViewModels;
 
 namespace Twitch_Switch.Pages
@@ -21,6 +22,9 @@ namespace Twitch_Switch.Pages
         /// <summary>
         /// Searches the Twitch categories for the text typed so far.
         /// </summary>
-        private void Category_KeyUp(object sender, System.Windows.Input.KeyEventArgs e) => ((AddGameViewModel)DataContext).CommandModel.CategoryKeyDownCommand.Execute(((ComboBox)sender).Text);
+        private void Category_KeyUp(object sender, KeyEventArgs e)
+        {
+            ((AddGameViewModel)DataContext).CommandModel.CategoryKeyDownCommand.Execute(((ComboBox)sender).Text);
+        }
     }
 }

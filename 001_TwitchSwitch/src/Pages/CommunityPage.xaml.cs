@@ -1,3 +1,4 @@
+using System.Windows;
 using Twitch_Switch.ViewModels;
 
 namespace Twitch_Switch.Pages
@@ -18,8 +19,14 @@ namespace Twitch_Switch.Pages
         /// <summary>
         /// "loaded" refreshes the list and starts the timer; any other value stops it.
         /// </summary>
-        private void Page_Loaded(object sender, System.Windows.RoutedEventArgs e) => ((CommunityPageViewModel)DataContext).LoadedCommand.Execute("loaded");
+        private void Page_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((CommunityPageViewModel)DataContext).LoadedCommand.Execute("loaded");
+        }
 
-        private void Page_Unloaded(object sender, System.Windows.RoutedEventArgs e) => ((CommunityPageViewModel)DataContext).LoadedCommand.Execute("unloaded");
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            ((CommunityPageViewModel)DataContext).LoadedCommand.Execute("unloaded");
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using System.Windows.Input;
 using Twitch_Switch.Models;
 using Twitch_Switch.ViewModels;
 
@@ -21,11 +22,17 @@ namespace Twitch_Switch.Pages
         /// <summary>
         /// Searches the Twitch categories for the text typed so far.
         /// </summary>
-        private void Category_KeyUp(object sender, System.Windows.Input.KeyEventArgs e) => ((EditPageViewModel)DataContext).CommandModel.CategoryKeyDownCommand.Execute(((ComboBox)sender).Text);
+        private void Category_KeyUp(object sender, KeyEventArgs e)
+        {
+            ((EditPageViewModel)DataContext).CommandModel.CategoryKeyDownCommand.Execute(((ComboBox)sender).Text);
+        }
 
         /// <summary>
         /// A selected title can be removed from the history.
         /// </summary>
-        private void TitleListView_SelectionChanged(object sender, SelectionChangedEventArgs e) => ((EditPageViewModel)DataContext).CommandModel.TitleListViewSelectionChangedCommand.Execute(((ListView)sender).SelectedItem);
+        private void TitleListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ((EditPageViewModel)DataContext).CommandModel.TitleListViewSelectionChangedCommand.Execute(((ListView)sender).SelectedItem);
+        }
     }
 }

@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -54,9 +55,9 @@ namespace Twitch_Switch.ViewModels
         public static ObservableCollection<BaseGamesModel>? NewGamesCollection
         {
             get => _newGamesCollection;
-            set { _newGamesCollection = value; StaticPropertyChanged?.Invoke(null, new System.ComponentModel.PropertyChangedEventArgs(nameof(NewGamesCollection))); }
+            set { _newGamesCollection = value; StaticPropertyChanged?.Invoke(null, new PropertyChangedEventArgs(nameof(NewGamesCollection))); }
         }
-        public static event EventHandler<System.ComponentModel.PropertyChangedEventArgs>? StaticPropertyChanged;
+        public static event EventHandler<PropertyChangedEventArgs>? StaticPropertyChanged;
         public static ObservableCollection<BaseGamesModel>? NewCollection { get; set; }
 
         public static bool GameExist { get; set; }

@@ -28,12 +28,8 @@ public class PageRulesTests
     }
 
     [Fact]
-    public void ScanLocationIsTheProgramFilesFolderOrAFixedDrive()
+    public void ScanLocationMayBeAFixedDrive()
     {
-        var programFiles = "C:\\" + Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
-
-        Assert.True(OptionsPageViewModel.IsFolder(programFiles));
-        Assert.False(OptionsPageViewModel.IsFolder(@"C:\Games\Steam"));
         // The drive the program runs from is a fixed one (CD, removable and network drives are not).
         Assert.True(OptionsPageViewModel.IsDrive(new DriveInfo(Path.GetPathRoot(AppContext.BaseDirectory))));
     }

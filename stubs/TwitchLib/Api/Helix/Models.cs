@@ -3,7 +3,6 @@
 // their name in JsonProperty.
 using System;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace TwitchLib.Api.Helix.Models.Users.GetUsers
 {
@@ -148,13 +147,6 @@ namespace TwitchLib.Api.Helix.Models.Streams.CreateStreamMarker
 
     public class CreateStreamMarkerResponse
     {
-        public CreatedMarker[] Data { get; set; }
-    }
-
-    public class CreatedMarker
-    {
-        public string Id { get; set; }
-        public int PositionSeconds { get; set; }
     }
 }
 
@@ -228,7 +220,6 @@ namespace TwitchLib.Api.Helix.Models.Bits
 
     public class Cheermote
     {
-        public string Prefix { get; set; }
     }
 
     public class GetBitsLeaderboardResponse
@@ -293,14 +284,6 @@ namespace TwitchLib.Api.Helix.Models.EventSub
 {
     public class CreateEventSubSubscriptionResponse
     {
-        [JsonProperty("data")]
-        public EventSubSubscription[] Subscriptions { get; set; }
-    }
-
-    public class EventSubSubscription
-    {
-        public string Id { get; set; }
-        public string Status { get; set; }
     }
 }
 
@@ -319,11 +302,5 @@ namespace TwitchLib.Api.Helix.Models.Soundtrack.GetCurrentTrack
     /// <summary>The answer of Helix "Get Soundtrack Current Track" (the program imports this namespace).</summary>
     public class GetCurrentTrackResponse
     {
-        public CurrentTrack[] Data { get; set; }
-    }
-
-    public class CurrentTrack
-    {
-        public JObject Track { get; set; }
     }
 }
