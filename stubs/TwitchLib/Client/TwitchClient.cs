@@ -146,8 +146,14 @@ namespace TwitchLib.Client.Events
 
 namespace TwitchLib.Client.Enums
 {
-    /// <summary>Commercial lengths in seconds (30 to 180); the program casts them from int.</summary>
+    /// <summary>Commercial lengths in seconds; the program casts them from int.</summary>
     public enum CommercialLength
     {
+        Seconds30 = 30,
+        Seconds60 = 60,
+        Seconds90 = 90,
+        Seconds120 = 120,
+        Seconds150 = 150,
+        Seconds180 = 180
     }
 }

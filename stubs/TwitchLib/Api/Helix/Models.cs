@@ -3,6 +3,7 @@
 // their name in JsonProperty.
 using System;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace TwitchLib.Api.Helix.Models.Users.GetUsers
 {
@@ -302,5 +303,11 @@ namespace TwitchLib.Api.Helix.Models.Soundtrack.GetCurrentTrack
     /// <summary>The answer of Helix "Get Soundtrack Current Track" (the program imports this namespace).</summary>
     public class GetCurrentTrackResponse
     {
+        public CurrentTrack[] Data { get; set; }
+    }
+
+    public class CurrentTrack
+    {
+        public JObject Track { get; set; }
     }
 }
