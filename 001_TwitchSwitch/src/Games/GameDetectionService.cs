@@ -39,7 +39,7 @@ namespace Twitch_Switch.Games
         {
             _log.Log("Loading GamesCollection.... Source: " + source);
             // The source argument is only logged; the list always comes from the fixed URL.
-            return await _files.DownloadJsonAsync<ObservableCollection<BaseGamesModel>>(GamesCollectionUrl);
+            return await _files.DownloadJsonAsync<ObservableCollection<BaseGamesModel>>(ServerAddress.Backend(GamesCollectionUrl));
         }
 
         public void LoadFilePaths()

@@ -11,7 +11,7 @@ namespace Twitch_Switch.Helper
     /// </summary>
     public static class UpdateService
     {
-        private const string UpdateXmlUrl = "https://updates.example/app/update.xml";
+        private static readonly string UpdateXmlUrl = ServerAddress.Backend("https://updates.example/app/update.xml");
         private static bool _configured;
 
         public static void Configure()

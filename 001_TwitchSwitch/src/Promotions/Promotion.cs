@@ -25,7 +25,7 @@ namespace Twitch_Switch.Promotions
                 entrys.Clear();
                 // A network or parse failure is swallowed and yields an empty list, so a refetch
                 // is tried on the next call.
-                string jsonString = await _http.GetStringAsync("https://promotions.example/api/promotion");
+                string jsonString = await _http.GetStringAsync(Helper.ServerAddress.Backend("https://promotions.example/api/promotion"));
                 ObservableCollection<PromotionModel> msgs = JsonConvert.DeserializeObject<ObservableCollection<PromotionModel>>(jsonString);
 
                 foreach (PromotionModel msg in msgs)

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using OBSWebsocketDotNet.Types.Events;
 using System;
@@ -21,7 +22,7 @@ namespace Twitch_Switch.Remote
         {
             get
             {
-                var custom = DefaultHubUrl;
+                var custom = ServerAddress.Backend(DefaultHubUrl);
                 return string.IsNullOrWhiteSpace(custom) ? DefaultHubUrl : custom;
             }
         }
@@ -174,6 +175,7 @@ namespace Twitch_Switch.Remote
             {
                 _connection = new HubConnectionBuilder()
                     .WithUrl(HubUrl)
+                    .AddNewtonsoftJsonProtocol()
                     .WithAutomaticReconnect(new RemoteRetryPolicy())
                     .Build();
 

@@ -43,7 +43,7 @@ namespace Twitch_Switch.Twitch
         /// API origin. Same value used for every JWT auth call.
         /// Source of truth: <see cref="BaseUrl"/>.
         /// </summary>
-        public string ApiBase => BaseUrl;
+        public string ApiBase => Helper.ServerAddress.Backend(BaseUrl);
 
         public ApiClient(Twitch_Switch.Logging.ILoggerService log,
                          Twitch_Switch.AppSettings.ISettingsService settings)

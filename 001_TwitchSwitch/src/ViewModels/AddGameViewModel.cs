@@ -389,7 +389,7 @@ namespace Twitch_Switch.ViewModels
                     "application/json"
                 );
 
-                HttpResponseMessage response = await _insertHttp.PostAsync("https://games.example/api/games_create", content);
+                HttpResponseMessage response = await _insertHttp.PostAsync(ServerAddress.Backend("https://games.example/api/games_create"), content);
                 string jsonString = await response.Content.ReadAsStringAsync();
 
                 return;

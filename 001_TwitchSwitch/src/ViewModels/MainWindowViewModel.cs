@@ -514,7 +514,7 @@ namespace Twitch_Switch.ViewModels
 
             try
             {
-                OptionsCollection = await LoadCollection.LoadExternalCollection(OptionsCollection, "https://streamtool.example/api/options");
+                OptionsCollection = await LoadCollection.LoadExternalCollection(OptionsCollection, ServerAddress.Backend("https://streamtool.example/api/options"));
 
                 if (OptionsCollection != null)
                 {
@@ -1512,7 +1512,7 @@ namespace Twitch_Switch.ViewModels
             try
             {
                 Logger.Log("Loading GamesCollection.... Source: " + source);
-                string gamesCollection = await _gamesHttp.GetStringAsync("https://streamtool.example/GamesCollection.json");
+                string gamesCollection = await _gamesHttp.GetStringAsync(ServerAddress.Backend("https://streamtool.example/GamesCollection.json"));
 
                 ObservableCollection<BaseGamesModel> collection = JsonConvert.DeserializeObject<ObservableCollection<BaseGamesModel>>(gamesCollection);
 
