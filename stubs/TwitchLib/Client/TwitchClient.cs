@@ -146,7 +146,7 @@ namespace TwitchLib.Client.Events
 
 namespace TwitchLib.Client.Enums
 {
-    /// <summary>Commercial lengths in seconds.</summary>
+    /// <summary>Commercial lengths in seconds; the program casts them from int.</summary>
     public enum CommercialLength
     {
         Seconds30 = 30,

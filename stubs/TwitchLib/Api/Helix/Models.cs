@@ -148,13 +148,6 @@ namespace TwitchLib.Api.Helix.Models.Streams.CreateStreamMarker
 
     public class CreateStreamMarkerResponse
     {
-        public CreatedMarker[] Data { get; set; }
-    }
-
-    public class CreatedMarker
-    {
-        public string Id { get; set; }
-        public int PositionSeconds { get; set; }
     }
 }
 
@@ -228,7 +221,6 @@ namespace TwitchLib.Api.Helix.Models.Bits
 
     public class Cheermote
     {
-        public string Prefix { get; set; }
     }
 
     public class GetBitsLeaderboardResponse
@@ -293,14 +285,6 @@ namespace TwitchLib.Api.Helix.Models.EventSub
 {
     public class CreateEventSubSubscriptionResponse
     {
-        [JsonProperty("data")]
-        public EventSubSubscription[] Subscriptions { get; set; }
-    }
-
-    public class EventSubSubscription
-    {
-        public string Id { get; set; }
-        public string Status { get; set; }
     }
 }
 
