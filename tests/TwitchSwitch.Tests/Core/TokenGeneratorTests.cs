@@ -2,12 +2,18 @@ using System.Collections.ObjectModel;
 using System.Net;
 using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
+using BackendStandIn;
 using Newtonsoft.Json;
+using TwitchHelix;
+using TwitchLib.Api;
+using Twitch_Switch.AppSettings;
 using Twitch_Switch.Files;
 using Twitch_Switch.Logging;
+using ClientID = Twitch_Switch.Models.ClientID;
 using Twitch_Switch.TokenGenerator;
 using Twitch_Switch.Twitch;
 using Twitch_Switch_Admin.Model;
+using TwitchSwitch.Tests.TwitchHelix;
 using Xunit;
 
 namespace TwitchSwitch.Tests.Core;
@@ -46,24 +52,35 @@ public class TokenGeneratorTests : IDisposable
         Directory.Delete(_bin, true);
     }
 
+    /// <summary>Waits for the address the login opened in the browser.</summary>
+    private async Task<string> OpenedUrl()
+    {
+        var urlFile = Path.Combine(_bin, "url");
+        for (var i = 0; i < 100 && !File.Exists(urlFile); i++)
+            await Task.Delay(100);
+        return File.ReadAllText(urlFile);
+    }
+
+    /// <summary>Plays the browser (following redirects) and waits for the login to end.</summary>
+    private static async Task Browse(string url, Task login)
+    {
+        using (var browser = new HttpClient(new HttpClientHandler { UseProxy = false }))
+        {
+            try { await browser.GetStringAsync(url); }
+            catch (HttpRequestException) { }
+        }
+        Assert.Same(login, await Task.WhenAny(login, Task.Delay(15000)));
+    }
+
     /// <summary>Starts the login, waits for the browser call and answers the redirect.</summary>
     private async Task<AccessToken> LoginAnswering(Func<string, string> state)
     {
         var login = _generator.StartLogin();
-        var urlFile = Path.Combine(_bin, "url");
-        for (var i = 0; i < 100 && !File.Exists(urlFile); i++)
-            await Task.Delay(100);
-        var url = File.ReadAllText(urlFile);
+        var url = await OpenedUrl();
         Assert.StartsWith("https://id.twitch.tv/oauth2/authorize?client_id=client-id&redirect_uri=http://localhost:61324", url);
 
-        using (var browser = new HttpClient(new HttpClientHandler { UseProxy = false }))
-        {
-            var sent = state(Regex.Match(url, "&state=([0-9A-F]{64})$").Groups[1].Value);
-            try { await browser.GetStringAsync("http://localhost:61324/?code=the-code&state=" + sent); }
-            catch (HttpRequestException) { }
-        }
-
-        Assert.Same(login, await Task.WhenAny(login, Task.Delay(15000)));
+        var sent = state(Regex.Match(url, "&state=([0-9A-F]{64})$").Groups[1].Value);
+        await Browse("http://localhost:61324/?code=the-code&state=" + sent, login);
         Assert.Same(_handled.Task, await Task.WhenAny(_handled.Task, Task.Delay(1000)));
         return await _handled.Task;
     }
@@ -100,6 +117,46 @@ public class TokenGeneratorTests : IDisposable
         Assert.Equal([error], _errors);
         Assert.Equal(wrongState ? null : "twitch/redeemcode", _api.Endpoint);
         Assert.Equal("", _generator.AccessTokenValue);
+    }
+
+    /// <summary>
+    /// Sign-in end to end against the stand-ins: the browser follows the Twitch stand-in's authorize
+    /// back to the program's redirect, the program's ApiClient redeems the code at the back-end
+    /// stand-in (which redeems it at the Twitch stand-in) and the token is validated there.
+    /// </summary>
+    [LinuxFact]
+    public async Task SignInAtTheStandInsReachesTheHandlerAndTwitchHelixApi()
+    {
+        var oldBackend = Environment.GetEnvironmentVariable("TWITCHSWITCH_BACKEND_URL");
+        using var twitch = new TwitchAtStandIn();
+        using var backend = new BackendServer(print: _ => { });
+        Environment.SetEnvironmentVariable("TWITCHSWITCH_BACKEND_URL", backend.Url);
+        try
+        {
+            var log = new LoggerService(new PathProvider());
+            var helix = new TwitchHelixApi(new TwitchAPI(), "", ClientID.ID);
+            var handled = new TaskCompletionSource<ValidateTokenResponse>();
+            using var generator = new TwitchTokenGenerator(new ApiClient(log, new SettingsService()), log, ClientID.ID);
+            generator.SetNewTokenHandler(async result =>
+            {
+                await helix.InitAsync(result.Token.Access_token);
+                handled.TrySetResult(result.Validate);
+            });
+
+            var login = generator.StartLogin();
+            var url = await OpenedUrl();
+            Assert.StartsWith(twitch.Twitch.Url + "/oauth2/authorize?client_id=" + ClientID.ID, url);
+            await Browse(url, login);
+
+            var validate = await handled.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(9, validate.Scopes.Length);
+            Assert.Equal(("streamer", true), (helix.UserName, helix.LoggedIn));
+            Assert.False(await helix.ValidateToken(generator.AccessTokenValue)); // valid: no new token needed
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TWITCHSWITCH_BACKEND_URL", oldBackend);
+        }
     }
 
     private sealed class FakeApi : IApiClient
