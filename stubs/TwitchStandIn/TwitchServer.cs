@@ -15,14 +15,17 @@ public static class Program
     {
         using var twitch = new TwitchServer(args.Length > 1 ? args[1] : "streamer", args.Length > 0 ? int.Parse(args[0]) : 5200);
         Console.WriteLine($"Twitch stand-in on {twitch.Url} (TWITCHLIB_BASE_URL={twitch.Url}); type live or offline, Ctrl+C stops it.");
-        string line;
-        while ((line = Console.ReadLine()) != null)
+        new Thread(() =>
         {
-            if (line.Trim() is "live" or "offline")
-                twitch.Live = line.Trim() == "live";
-            Console.WriteLine(twitch.Live ? "live" : "offline");
-        }
-        Thread.Sleep(Timeout.Infinite); // no console input (started in the background): run until stopped
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                if (line.Trim() is "live" or "offline")
+                    twitch.Live = line.Trim() == "live";
+                Console.WriteLine(twitch.Live ? "live" : "offline");
+            }
+        }) { IsBackground = true }.Start();
+        twitch.WaitForShutdown();
     }
 }
 
@@ -111,6 +114,9 @@ public sealed partial class TwitchServer : IDisposable
     {
         lock (_lock) return Issue(clientId, scopes, null).access_token;
     }
+
+    /// <summary>Blocks until Ctrl+C or SIGTERM stops the stand-in.</summary>
+    public void WaitForShutdown() => _app.WaitForShutdown();
 
     public void Dispose()
     {
