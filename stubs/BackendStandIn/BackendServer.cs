@@ -20,14 +20,17 @@ namespace BackendStandIn;
 
 public static class Program
 {
-    public static async Task Main(string[] args)
+    public static void Main(string[] args)
     {
         using var backend = new BackendServer(args.Length > 0 && int.TryParse(args[0], out var port) ? port : 5100, args);
         Console.WriteLine($"Back-end stand-in on {backend.Url} (set TWITCHSWITCH_BACKEND_URL to it). Type hub commands, "
             + "e.g. SetScene alice \"Scene 2\", SetMute alice Mic/Aux true, StartStream alice; Ctrl+C stops it.");
-        while (Console.ReadLine() is { } line)
-            await backend.Command(line);
-        await Task.Delay(Timeout.Infinite); // without a console (input at its end) it keeps serving
+        new Thread(() =>
+        {
+            while (Console.ReadLine() is { } line)
+                backend.Command(line).GetAwaiter().GetResult();
+        }) { IsBackground = true }.Start();
+        backend.WaitForShutdown();
     }
 }
 
@@ -62,8 +65,6 @@ public sealed class BackendServer : IDisposable
         var api = _app.MapGroup("/api");
         api.MapPost("/auth/app-token", async (HttpRequest r) =>
             (string)(await Body(r))["AppSecret"] == (config["AppSecret"] ?? "YOUR_APP_SECRET") ? NewJwt() : Results.Unauthorized());
-        api.MapPost("/auth/twitch-token", async (HttpRequest r) =>
-            string.IsNullOrEmpty((string)(await Body(r))["AccessToken"]) ? Results.Unauthorized() : NewJwt());
         api.MapPost("/twitch/redeemcode", (HttpRequest r) => Twitch(r, body => new()
             { ["grant_type"] = "authorization_code", ["code"] = (string)body["code"], ["redirect_uri"] = (string)body["redirectUri"] }));
         api.MapPost("/twitch/refreshtoken", (HttpRequest r) => Twitch(r, body => new()
@@ -111,7 +112,7 @@ public sealed class BackendServer : IDisposable
             var (application, exe) = ((string)body["application"], (string)body["exeName"]);
             if (string.IsNullOrWhiteSpace(application) || string.IsNullOrWhiteSpace(exe)) return Results.BadRequest();
             var game = new JObject { ["category"] = body["category"], ["application"] = application, ["boxArtUrl"] = body["boxArtUrl"],
-                ["executables"] = new JObject { ["win32"] = new JArray(exe) } };
+                ["executables"] = new JObject { ["win32"] = new JArray(new[] { exe, (string)body["client"] }.Where(e => !string.IsNullOrWhiteSpace(e))) } };
             lock (_lock)
             {
                 var games = (JArray)_data["games"];
@@ -133,6 +134,9 @@ public sealed class BackendServer : IDisposable
         _app.StartAsync().GetAwaiter().GetResult();
         Url = _app.Urls.First();
     }
+
+    /// <summary>Blocks until Ctrl+C or SIGTERM stops the stand-in.</summary>
+    public void WaitForShutdown() => _app.WaitForShutdown();
 
     public void Dispose()
     {

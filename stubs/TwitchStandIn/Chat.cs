@@ -1,6 +1,6 @@
 // Part of the stand-in for Twitch (not Twitch): chat as IRC over a websocket (/irc) and PubSub (/pubsub).
 // Chat logs in with a token this stand-in issued (PASS oauth:…, NICK the streamer), sends the tags when
-// asked with CAP REQ, answers PING, joins channels and relays a PRIVMSG to the other connections joined
+// asked with CAP REQ, joins channels and relays a PRIVMSG to the other connections joined
 // to that channel, with the badges, colour, display name and emote positions (in code points) of the
 // sender. PubSub answers LISTEN with RESPONSE (ERR_BADAUTH for a token it did not issue) and PING with PONG.
 using System.Net.WebSockets;
@@ -65,9 +65,6 @@ public sealed partial class TwitchServer
                 me.Nick = _streamer.Login;
                 await SendLineAsync(me, $":tmi.twitch.tv 001 {me.Nick} :Welcome, GLHF!");
                 break;
-            case "PING":
-                await SendLineAsync(me, ":tmi.twitch.tv PONG tmi.twitch.tv :" + text);
-                break;
             case "JOIN" when me.Nick != null:
                 foreach (var channel in rest.Split(',').Select(c => c.Trim().TrimStart('#').ToLowerInvariant()))
                 {
@@ -83,9 +80,7 @@ public sealed partial class TwitchServer
                 ChatConnection[] others;
                 lock (_lock)
                 {
-                    tags = $"@badges={(to == me.Nick ? "broadcaster/1" : "")};color={_data.ChatColor};display-name={_streamer.Name};" +
-                           $"emotes={EmotesTag(text)};id={Guid.NewGuid()};room-id={_users.FirstOrDefault(u => u.Login == to)?.Id};" +
-                           $"tmi-sent-ts={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()};user-id={_streamer.Id} ";
+                    tags = $"@badges={(to == me.Nick ? "broadcaster/1" : "")};color={_data.ChatColor};display-name={_streamer.Name};emotes={EmotesTag(text)} ";
                     others = _chat.Where(c => c != me && c.Channels.Contains(to)).ToArray();
                 }
                 foreach (var other in others)

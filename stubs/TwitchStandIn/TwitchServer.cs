@@ -1,6 +1,6 @@
 // A stand-in for Twitch, written for Twitch Switch's tests and tries; it is not Twitch and streams
-// nothing. One streamer's channel, state in memory: the sign-in (/oauth2: authorize, token, validate,
-// revoke) issues and checks its own tokens; /helix answers the calls Twitch Switch makes from that
+// nothing. One streamer's channel, state in memory: the sign-in (/oauth2: authorize, token, validate)
+// issues and checks its own tokens; /helix answers the calls Twitch Switch makes from that
 // state and twitch-standin.json (categories, followers, subscribers, followed channels, emotes,
 // badges); /irc and /pubsub are in Chat.cs. Live or offline is switched by typing live or offline.
 // Start: dotnet run --project stubs/TwitchStandIn -- [port] [streamer]   (defaults: 5200, streamer)
@@ -32,6 +32,7 @@ public static class Program
 public sealed partial class TwitchServer : IDisposable
 {
     private const int Lifetime = 14400; // seconds a token lives, as Twitch's user tokens
+    private const int AdCooldown = 480; // seconds from one ad's start until the next may run
     private sealed record TokenAnswer(string access_token, string refresh_token, int expires_in, string[] scope, string token_type);
     private sealed record Grant(string ClientId, string[] Scopes, string RedirectUri, DateTime Issued);
     private sealed record Category(string Id, string Name);
@@ -61,6 +62,7 @@ public sealed partial class TwitchServer : IDisposable
     private readonly User _streamer;
     private readonly List<User> _users = new();
     private readonly Dictionary<string, Grant> _codes = new(), _tokens = new(), _refreshTokens = new();
+    private DateTime _lastAd = DateTime.MinValue;
 
     public string Url { get; }
 
@@ -87,7 +89,6 @@ public sealed partial class TwitchServer : IDisposable
         _app.MapGet("/oauth2/authorize", Authorize);
         _app.MapPost("/oauth2/token", TokenAsync);
         _app.MapGet("/oauth2/validate", Validate);
-        _app.MapPost("/oauth2/revoke", RevokeAsync);
         _app.Map("/helix/{**path}", HelixAsync);
         _app.Map("/irc", IrcAsync);
         _app.Map("/pubsub", PubSubAsync);
@@ -207,18 +208,6 @@ public sealed partial class TwitchServer : IDisposable
             : Results.Json(new { client_id = grant.ClientId, login = _streamer.Login, scopes = grant.Scopes, user_id = _streamer.Id, expires_in = ExpiresIn(grant) });
     }
 
-    private async Task<IResult> RevokeAsync(HttpRequest request)
-    {
-        var form = request.HasFormContentType ? await request.ReadFormAsync() : FormCollection.Empty;
-        lock (_lock)
-        {
-            if (!_tokens.TryGetValue(form["token"].ToString(), out var grant) || grant.ClientId != form["client_id"])
-                return Error(400, "Invalid token");
-            _tokens.Remove(form["token"].ToString());
-        }
-        return Results.Ok();
-    }
-
     private async Task<IResult> HelixAsync(HttpContext http, string path)
     {
         var request = http.Request;
@@ -235,17 +224,15 @@ public sealed partial class TwitchServer : IDisposable
         lock (_lock)
             return (request.Method, path) switch
             {
-                ("GET", "users") => Data(q.ContainsKey("id") || q.ContainsKey("login")
-                    ? _users.Where(u => q["id"].Contains(u.Id) || q["login"].Contains(u.Login)).Select(UserJson)
-                    : [UserJson(_streamer)]),
+                ("GET", "users") => Data(q.ContainsKey("login") ? _users.Where(u => q["login"].Contains(u.Login)).Select(UserJson) : [UserJson(_streamer)]),
                 ("GET", "channels") => Data(_users.Where(u => q["broadcaster_id"].Contains(u.Id)).Select(ChannelJson)),
                 ("PATCH", "channels") => ModifyChannel(q["broadcaster_id"], body),
-                ("GET", "games") => Data(_data.Categories.Where(c => q["id"].Contains(c.Id) || q["name"].Any(name => name.Equals(c.Name, StringComparison.OrdinalIgnoreCase))).Select(CategoryJson)),
+                ("GET", "games") => Data(_data.Categories.Where(c => q["name"].Any(name => name.Equals(c.Name, StringComparison.OrdinalIgnoreCase))).Select(CategoryJson)),
                 ("GET", "search/categories") => Data(_data.Categories.Where(c => c.Name.Contains(q["query"].ToString(), StringComparison.OrdinalIgnoreCase)).Take(first).Select(CategoryJson)),
-                ("GET", "streams") => Data(_users.Where(u => u.LiveSince != null && (!q.ContainsKey("user_id") || q["user_id"].Contains(u.Id))).Take(first).Select(StreamJson)),
+                ("GET", "streams") => Data(_users.Where(u => u.LiveSince != null && q["user_id"].Contains(u.Id)).Take(first).Select(StreamJson)),
                 ("GET", "streams/followed") => q["user_id"] != _streamer.Id ? Error(400, "The user_id must match the token's user")
                     : Data(_data.Followed.Select(f => ByLogin(f.Login)).Where(u => u.LiveSince != null).Take(first).Select(StreamJson)),
-                ("GET", "channels/followers") => Followers(q["broadcaster_id"], q["user_id"], first),
+                ("GET", "channels/followers") => Followers(q["broadcaster_id"], first),
                 ("GET", "subscriptions") => Subscriptions(q["broadcaster_id"], first),
                 ("POST", "channels/commercial") => Commercial(body),
                 ("POST", "raids") => Raid(q["from_broadcaster_id"], q["to_broadcaster_id"]),
@@ -267,10 +254,8 @@ public sealed partial class TwitchServer : IDisposable
 
     private object UserJson(User u) => new
     {
-        id = u.Id, login = u.Login, display_name = u.Name, type = "", description = "",
-        broadcaster_type = u == _streamer ? _data.BroadcasterType : "",
-        profile_image_url = $"https://static-cdn.jtvnw.net/jtv_user_pictures/{u.Login}-profile_image-300x300.png",
-        offline_image_url = "", view_count = 0, created_at = DateTime.UtcNow.Date.AddYears(-3),
+        id = u.Id, login = u.Login, display_name = u.Name, broadcaster_type = u == _streamer ? _data.BroadcasterType : "",
+        profile_image_url = $"https://static-cdn.jtvnw.net/jtv_user_pictures/{u.Login}-profile_image-300x300.png", view_count = 0,
     };
 
     private object ChannelJson(User u) => new
@@ -316,13 +301,10 @@ public sealed partial class TwitchServer : IDisposable
         return Results.NoContent();
     }
 
-    private IResult Followers(string broadcasterId, string userId, int first)
+    private IResult Followers(string broadcasterId, int first)
     {
-        // The first in the data file followed a week ago, the next two weeks ago, …
-        var followers = broadcasterId != _streamer.Id ? [] : _data.Followers
-            .Select((login, i) => (User: ByLogin(login), At: DateTime.UtcNow.Date.AddDays(-7 * (i + 1))))
-            .Where(f => userId == null || f.User.Id == userId).ToArray();
-        var data = followers.Take(first).Select(f => new { user_id = f.User.Id, user_login = f.User.Login, user_name = f.User.Name, followed_at = f.At });
+        var followers = broadcasterId != _streamer.Id ? [] : _data.Followers.Select(ByLogin).ToArray();
+        var data = followers.Take(first).Select(u => new { user_id = u.Id, user_login = u.Login, user_name = u.Name });
         return Results.Json(new { data, total = followers.Length, pagination = new { } });
     }
 
@@ -336,8 +318,7 @@ public sealed partial class TwitchServer : IDisposable
             gifter_id = "", gifter_login = "", gifter_name = "", is_gift = false,
             plan_name = "Tier " + s.Tier[0], tier = s.Tier, user_id = s.User.Id, user_name = s.User.Name, user_login = s.User.Login,
         }).ToArray();
-        var points = data.Sum(s => s.tier switch { "3000" => 6, "2000" => 2, _ => 1 });
-        return Results.Json(new { data = data.Take(first), total = data.Length, points, pagination = new { } });
+        return Results.Json(new { data = data.Take(first), total = data.Length, pagination = new { } });
     }
 
     private IResult Commercial(JsonElement body)
@@ -346,8 +327,12 @@ public sealed partial class TwitchServer : IDisposable
             return Error(400, "The ID in broadcaster_id must match the user ID found in the request's OAuth token.");
         if (_streamer.LiveSince == null)
             return Error(400, "To start a commercial, the broadcaster must be streaming live.");
+        var left = AdCooldown - (int)(DateTime.UtcNow - _lastAd).TotalSeconds;
+        if (left > 0)
+            return Error(400, $"The broadcaster may not run another commercial for {left} seconds.");
+        _lastAd = DateTime.UtcNow;
         var length = Math.Clamp(int.TryParse(Text(body, "length"), out var l) ? l : 30, 1, 180);
-        return Data([new { length, message = "", retry_after = 480 }]);
+        return Data([new { length, message = "", retry_after = AdCooldown }]);
     }
 
     private IResult Raid(string from, string to)

@@ -381,7 +381,7 @@ public sealed class TwitchTokenGenerator : IDisposable
 
   public async Task RevokeToken(string token)
   {
-    var url = ServerAddress.Twitch("https://id.twitch.tv/oauth2/revoke");
+    var url = "https://id.twitch.tv/oauth2/revoke";
     var values = new Dictionary<string, string>
     {
       { "client_id", _clientId },

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Windows;
 using System.IO;
 using System.Net;
@@ -36,9 +37,9 @@ public class MainPageViewModel : BaseViewModel
     public static ObservableCollection<PromotionModel> PromoCollection
     {
         get => _promoCollection;
-        set { _promoCollection = value; StaticPropertyChanged?.Invoke(null, new System.ComponentModel.PropertyChangedEventArgs(nameof(PromoCollection))); }
+        set { _promoCollection = value; StaticPropertyChanged?.Invoke(null, new PropertyChangedEventArgs(nameof(PromoCollection))); }
     }
-    public static event EventHandler<System.ComponentModel.PropertyChangedEventArgs>? StaticPropertyChanged;
+    public static event EventHandler<PropertyChangedEventArgs>? StaticPropertyChanged;
 
     public MainPageViewModel()
     {

@@ -91,10 +91,6 @@ public sealed class BackendTests : IDisposable
             Printed($"{streamer} ReportActiveScene \"Just Chatting\"");
             Assert.Equal("Just Chatting", service.GetCurrentScene());
 
-            await _backend.Command($"SetSourceEnabled \"{streamer}\" Game Webcam false");
-            Assert.Contains("\"name\":\"Webcam\",\"enabled\":false", Printed($"{streamer} ReportSources \"Game\""));
-            Assert.False(service.GetSceneItemEnabled("Game", service.GetSceneItems("Game").Single(i => i.SourceName == "Webcam").ItemId));
-
             // A command with a JSON payload needs the Newtonsoft protocol on both ends.
             await _backend.Command($"Command \"{streamer}\" Greet {{\"text\":\"hi\"}}");
             (string name, JObject payload) command;

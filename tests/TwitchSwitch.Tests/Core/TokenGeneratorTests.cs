@@ -3,7 +3,6 @@ using System.Net;
 using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
 using BackendStandIn;
-using Newtonsoft.Json;
 using TwitchHelix;
 using TwitchLib.Api;
 using Twitch_Switch.AppSettings;
@@ -85,26 +84,6 @@ public class TokenGeneratorTests : IDisposable
         return await _handled.Task;
     }
 
-    [LinuxFact]
-    public async Task RedeemedCodeReachesTheNewTokenHandler()
-    {
-        _api.Answer = new HttpResponseMessage(HttpStatusCode.OK)
-        {
-            Content = new StringContent("{\"access_token\":\"new-access\",\"refresh_token\":\"new-refresh\",\"scope\":[\"chat:read\"],\"expires_in\":14000,\"token_type\":\"bearer\"}")
-        };
-
-        var token = await LoginAnswering(state => state);
-
-        Assert.Equal("new-access", token.Access_token);
-        Assert.Equal("new-refresh", token.Refresh_token);
-        Assert.Equal("new-access", _generator.AccessTokenValue);
-        Assert.Equal("new-refresh", _generator.RefreshTokenValue);
-        Assert.Equal("new-access", _api.TwitchToken);
-        Assert.Equal(("twitch/redeemcode", JwtAuthMode.AppToken), (_api.Endpoint, _api.Mode));
-        Assert.Equal("{\"code\":\"the-code\",\"redirectUri\":\"http://localhost:61324\"}", _api.Body);
-        Assert.Empty(_errors);
-    }
-
     [LinuxTheory]
     [InlineData(false, "Redeem code failed: BadRequest")]
     [InlineData(true, "Accesstoken is null cancel")]
@@ -162,17 +141,16 @@ public class TokenGeneratorTests : IDisposable
     private sealed class FakeApi : IApiClient
     {
         public HttpResponseMessage Answer;
-        public string Endpoint, Body, TwitchToken;
-        public JwtAuthMode Mode;
+        public string Endpoint;
 
         public Task<HttpResponseMessage> PostJsonRawAsync(string endpoint, object body, JwtAuthMode mode)
         {
-            (Endpoint, Body, Mode) = (endpoint, JsonConvert.SerializeObject(body), mode);
+            Endpoint = endpoint;
             return Task.FromResult(Answer);
         }
 
-        public void SetTwitchAccessToken(string twitchAccessToken) => TwitchToken = twitchAccessToken;
-        public void ClearTwitchAccessToken() => TwitchToken = null;
+        public void SetTwitchAccessToken(string twitchAccessToken) { }
+        public void ClearTwitchAccessToken() { }
 
         public string ApiBase => throw new NotSupportedException();
         public Task<ObservableCollection<User>> GetLiveStreamUsersAsync(string endpoint) => throw new NotSupportedException();

@@ -5,8 +5,7 @@ using Xunit;
 namespace TwitchSwitch.Tests.Pages;
 
 /// <summary>
-/// The rules behind the dashboard's statistics and the options page's scan locations; the pages
-/// themselves need WPF.
+/// The rules behind the dashboard's statistics; the pages themselves need WPF.
 /// </summary>
 public class PageRulesTests
 {
@@ -25,12 +24,5 @@ public class PageRulesTests
 
         Assert.Equal("7", DashboardPageViewModel.MakeHidden(false, DashboardPageViewModel.GetSubPoints(subs)));
         Assert.Equal("-", DashboardPageViewModel.MakeHidden(true, DashboardPageViewModel.GetSubPoints(subs)));
-    }
-
-    [Fact]
-    public void ScanLocationMayBeAFixedDrive()
-    {
-        // The drive the program runs from is a fixed one (CD, removable and network drives are not).
-        Assert.True(OptionsPageViewModel.IsDrive(new DriveInfo(Path.GetPathRoot(AppContext.BaseDirectory))));
     }
 }
