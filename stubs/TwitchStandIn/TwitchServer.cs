@@ -62,7 +62,7 @@ public sealed partial class TwitchServer : IDisposable
     private readonly User _streamer;
     private readonly List<User> _users = new();
     private readonly Dictionary<string, Grant> _codes = new(), _tokens = new(), _refreshTokens = new();
-    private DateTime _lastAd = DateTime.MinValue;
+    private DateTime _nextAd; // when the cooldown after the last ad ends
 
     public string Url { get; }
 
@@ -327,10 +327,10 @@ public sealed partial class TwitchServer : IDisposable
             return Error(400, "The ID in broadcaster_id must match the user ID found in the request's OAuth token.");
         if (_streamer.LiveSince == null)
             return Error(400, "To start a commercial, the broadcaster must be streaming live.");
-        var left = AdCooldown - (int)(DateTime.UtcNow - _lastAd).TotalSeconds;
-        if (left > 0)
-            return Error(400, $"The broadcaster may not run another commercial for {left} seconds.");
-        _lastAd = DateTime.UtcNow;
+        var wait = _nextAd - DateTime.UtcNow;
+        if (wait > TimeSpan.Zero)
+            return Error(400, $"The broadcaster may not run another commercial for {Math.Ceiling(wait.TotalSeconds)} seconds.");
+        _nextAd = DateTime.UtcNow.AddSeconds(AdCooldown);
         var length = Math.Clamp(int.TryParse(Text(body, "length"), out var l) ? l : 30, 1, 180);
         return Data([new { length, message = "", retry_after = AdCooldown }]);
     }
