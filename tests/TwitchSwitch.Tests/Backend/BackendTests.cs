@@ -1,16 +1,22 @@
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
+using System.Reflection;
+using AutoUpdaterDotNET;
 using BackendStandIn;
 using Newtonsoft.Json.Linq;
 using ObsStandIn;
 using Twitch_Switch.AppSettings;
 using Twitch_Switch.Files;
+using Twitch_Switch.Games;
+using Twitch_Switch.Helper;
 using Twitch_Switch.Logging;
 using Twitch_Switch.Models;
 using Twitch_Switch.OBS;
 using Twitch_Switch.Remote;
 using Twitch_Switch.Twitch;
+using Twitch_Switch.ViewModels;
 using Twitch_Switch_Admin.Model;
+using TwitchSwitch.Tests.Core;
 using Xunit;
 
 namespace TwitchSwitch.Tests.Backend;
@@ -67,6 +73,53 @@ public sealed class BackendTests : IDisposable
 
         var after = (await _api.GetLastClickCountAsync<ObservableCollection<PromotionModel>>(1, "clicks")).Single();
         Assert.Equal(before.Clicks + 1, after.Clicks);
+    }
+
+    [Fact]
+    public async Task AnAddedGameReachesTheGamesListWithItsExeAndLauncher()
+    {
+        AddGameViewModel.AddGame = new() { ExeName = "newgame", Client = "launcher" };
+        try
+        {
+            await AddGameViewModel.InsertGame("New Game", "New Game", "https://art.example/new.jpg", "tester");
+            Printed("games_create: New Game (newgame.exe) by tester");
+
+            // MainWindowViewModel.GetGamesCollection needs WPF; the detection service loads the same list.
+            var log = new LoggerService(new PathProvider());
+            var games = await new GameDetectionService(new PathProvider(), new FileService(log), log).GetGamesCollectionAsync("test");
+            var game = games.Single(g => g.application == "New Game");
+            Assert.Equal(["newgame.exe", "launcher.exe"], game.executables.win32);
+        }
+        finally
+        {
+            AddGameViewModel.AddGame = new();
+        }
+    }
+
+    [Fact]
+    public void TheSilentUpdateCheckReportsANewerVersionAndItsInstallerOnTheBackend()
+    {
+        // The replacement compares the feed with the entry assembly's version (the program's own when it runs).
+        var installed = Assembly.GetEntryAssembly().GetName().Version;
+        var newer = new Version(installed.Major + 1, 0, 0).ToString();
+        var installer = Path.Combine(CoreTestSetup.DataHome, "TwitchSwitchSetup.exe");
+        File.WriteAllText(installer, "installer");
+        using var backend = new BackendServer(args: ["--UpdateVersion", newer, "--Installer", installer], print: _ => { });
+        Environment.SetEnvironmentVariable("TWITCHSWITCH_BACKEND_URL", backend.Url);
+        var checks = new BlockingCollection<UpdateInfoEventArgs>();
+        // Subscribed before UpdateService's own handler, which needs the main window.
+        AutoUpdater.CheckForUpdateEvent += checks.Add;
+        try
+        {
+            UpdateService.CheckSilent();
+
+            Assert.True(checks.TryTake(out var check, Timeout));
+            Assert.Equal((newer, true, backend.Url + "/app/TwitchSwitchSetup.exe"), (check.CurrentVersion, check.IsUpdateAvailable, check.DownloadURL));
+        }
+        finally
+        {
+            AutoUpdater.CheckForUpdateEvent -= checks.Add;
+        }
     }
 
     [Fact]

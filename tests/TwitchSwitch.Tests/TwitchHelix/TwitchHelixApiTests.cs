@@ -1,5 +1,6 @@
 using TwitchHelix;
 using TwitchLib.Api;
+using TwitchLib.Client.Enums;
 using Xunit;
 
 namespace TwitchSwitch.Tests.TwitchHelix;
@@ -14,7 +15,7 @@ public class TwitchHelixApiTests : IDisposable
     public void Dispose() => _standIn.Dispose();
 
     /// <summary>The stand-in answers only a token it issued, sent with the client id it was issued to.</summary>
-    private Task SignIn() => _helix.InitAsync(_standIn.Twitch.IssueToken("client1", "channel:manage:broadcast"));
+    private Task SignIn() => _helix.InitAsync(_standIn.Twitch.IssueToken("client1", "channel:manage:broadcast", "channel:edit:commercial"));
 
     [Fact]
     public async Task InitAsyncReadsTheTokensUserAndGetUserLooksUpANameWithoutTakingIt()
@@ -64,5 +65,18 @@ public class TwitchHelixApiTests : IDisposable
         Assert.Matches("/27471-52x72\\.jpg$", await _helix.GetBoxArtUrl("Minecraft", "52", "72"));
         Assert.Equal(defaultArt, await _helix.GetBoxArtUrl("Unknown"));
         Assert.Equal(defaultArt, await _helix.GetBoxArtUrl(""));
+    }
+
+    [Fact]
+    public async Task StartCommercialRunsAnAdAndASecondInsideTheCooldownGivesNull()
+    {
+        var log = new List<string>();
+        _helix.Log += log.Add;
+        await SignIn();
+        _standIn.Twitch.Live = true;
+
+        Assert.Equal(480, (await _helix.StartCommercial(CommercialLength.Seconds30)).RetryAfter);
+        Assert.Null(await _helix.StartCommercial(CommercialLength.Seconds60));
+        Assert.Equal("Error Commercial Cooldown", log.Last());
     }
 }
