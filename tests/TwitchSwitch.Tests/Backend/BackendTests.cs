@@ -85,8 +85,9 @@ public sealed class BackendTests : IDisposable
             Printed("games_create: New Game (newgame.exe) by tester");
 
             // MainWindowViewModel.GetGamesCollection needs WPF; the detection service loads the same list.
-            var log = new LoggerService(new PathProvider());
-            var games = await new GameDetectionService(new PathProvider(), new FileService(log), log).GetGamesCollectionAsync("test");
+            var paths = new PathProvider();
+            var log = new LoggerService(paths);
+            var games = await new GameDetectionService(paths, new FileService(log), log).GetGamesCollectionAsync("test");
             var game = games.Single(g => g.application == "New Game");
             Assert.Equal(["newgame.exe", "launcher.exe"], game.executables.win32);
         }
