@@ -104,9 +104,9 @@ namespace InternetPing
 
                 PingReply send = pingSender.Send(address, 1000, buffer);
 
-                // Once a connection has been reported, later pings stop here without raising
-                // Internet again; only an exception from Send sets it back to false.
-                if (IsConnected == oldvalue && oldvalue == true )
+                // Once a connection has been reported, later successful pings stop here without
+                // raising Internet again; a failed reply or an exception from Send sets it to false.
+                if (IsConnected == oldvalue && oldvalue == true && send.Status == IPStatus.Success)
                 {
                     return;
                 }
