@@ -99,7 +99,7 @@ namespace OAuth.Core
 
         public async void RefreshToken(object state)
         {
-            var token = (AccessTokenObject)state;
+            var token = AccessToken;
             if (await ValidateToken(token))
             {
                 Log?.Invoke("Token is valid");
@@ -117,7 +117,7 @@ namespace OAuth.Core
         private async Task<AccessTokenObject> PostToken(string code)
         {
             var uri = "https://id.twitch.tv/oauth2/token";
-            var cli = new HttpClient();
+            using var cli = new HttpClient();
             var nvc = new Dictionary<string, string>
             {
                 {"client_id", _client_ID ?? ""},
@@ -137,7 +137,7 @@ namespace OAuth.Core
         {
             Log?.Invoke("Trying to refresh accesstoken....");
             var uri = "https://id.twitch.tv/oauth2/token";
-            var cli = new HttpClient();
+            using var cli = new HttpClient();
             var nvc = new Dictionary<string, string>
             {
                 {"client_id", client_id ?? ""},
@@ -146,7 +146,13 @@ namespace OAuth.Core
                 {"grant_type", "refresh_token"}
             };
             var message = await cli.PostAsync(new Uri(uri), new FormUrlEncodedContent(nvc));
-            var json = JsonConvert.DeserializeObject<AccessTokenObject>(await message.Content.ReadAsStringAsync());
+            var body = await message.Content.ReadAsStringAsync();
+            if (!message.IsSuccessStatusCode)
+            {
+                Error?.Invoke("Token refresh failed: " + JsonConvert.DeserializeObject<BadRequest>(body)?.message);
+                return null;
+            }
+            var json = JsonConvert.DeserializeObject<AccessTokenObject>(body);
             Log?.Invoke("Token refreshed....");
             AccessToken = json;
 
@@ -186,7 +192,7 @@ namespace OAuth.Core
             {
                 var newToken = await PostRefreshToken(_client_ID, _client_Secret, token?.refresh_token);
                 token = newToken;
-                validToken = token.expires_in > 1200;
+                validToken = token?.expires_in > 1200;
                 return validToken;
             }
 
@@ -227,14 +233,14 @@ namespace OAuth.Core
                     return result;
                 }
             })));
-            return validateResult == null || validateResult.expires_in < 1200;
+            return validateResult != null && validateResult.expires_in > 1200;
 
         }
 
         public async void RevokeToken(string token)
         {
             var uri = "https://id.twitch.tv/oauth2/revoke";
-            var cli = new HttpClient();
+            using var cli = new HttpClient();
             var nvc = new Dictionary<string, string>
             {
                 {"client_id", _client_ID},
@@ -271,6 +277,7 @@ namespace OAuth.Core
 
                     context.Response.ContentLength64 = buffer.Length;
                     context.Response.OutputStream.Write(buffer, 0, buffer.Length);
+                    context.Response.Close();
 
 
                     var code = context.Request.QueryString["code"];
