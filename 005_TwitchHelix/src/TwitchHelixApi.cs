@@ -138,13 +138,13 @@ namespace TwitchHelix
 
         /// <summary>
         /// The result is inverted against its name: true means "refresh the token", false means
-        /// "the current token is still usable".
+        /// "the current token is still usable". With no token at all it is true.
         /// </summary>
         public async Task<bool> ValidateToken(string token)
         {
             if (string.IsNullOrWhiteSpace(token))
             {
-                return false;
+                return true;
             }
 
             string responseJson = string.Empty;
@@ -263,13 +263,14 @@ namespace TwitchHelix
             _api.Settings.Scopes = new List<AuthScopes>();
 
             // The stored scope list is rebuilt from scratch, so scopes from a previous token never
-            // carry over.
+            // carry over. A scope string names its member with '_' for ':'; one with no member is
+            // left out.
             var scopes = token.scope.ToList();
             foreach (string scope in scopes)
             {
                 AuthScopes auth;
-                Enum.TryParse(scope,true, out auth);
-                _api.Settings.Scopes.Add(auth);
+                if (Enum.TryParse(scope.Replace(':', '_'), true, out auth))
+                    _api.Settings.Scopes.Add(auth);
             }
             // Reloads the account so that UserId, UserName and DisplayName match the new token.
             this._root = await GetUser();
@@ -425,6 +426,11 @@ namespace TwitchHelix
             try
             {
                 var getUser = await GetUser(channel);
+                if (getUser is null)
+                {
+                    Error?.Invoke("Error channel not found: " + channel, null);
+                    return;
+                }
                 // Only scope errors are caught and reported. Other exceptions reach the caller.
                 await this._api.Helix.Raids.StartRaidAsync(UserId, getUser.Id);
             }
@@ -828,9 +834,9 @@ namespace TwitchHelix
             _pubsub.ListenToBitsEventsV2(UserId);
             _pubsub.ListenToChannelPoints(UserId);
             _pubsub.ListenToRaid(UserId);
-            _pubsub.Connect();
             _pubsub.OnPubSubServiceConnected += _pubsub_OnPubSubServiceConnected;
             _pubsub.OnPubSubServiceClosed += _pubsub_OnPubSubServiceClosed;
+            _pubsub.Connect();
 
             return _pubsub;
         }
@@ -907,7 +913,7 @@ namespace TwitchHelix
 
         public async Task<bool> UserFollowsChannel(string userId)
         {
-            var command = await this._api.Helix.Channels.GetChannelFollowersAsync("123456789", userId);
+            var command = await this._api.Helix.Channels.GetChannelFollowersAsync(UserId, userId);
 
             bool isAFollower = false;
             if (command.Data.Length != 0)

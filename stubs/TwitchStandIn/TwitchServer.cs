@@ -232,7 +232,7 @@ public sealed partial class TwitchServer : IDisposable
                 ("GET", "streams") => Data(_users.Where(u => u.LiveSince != null && q["user_id"].Contains(u.Id)).Take(first).Select(StreamJson)),
                 ("GET", "streams/followed") => q["user_id"] != _streamer.Id ? Error(400, "The user_id must match the token's user")
                     : Data(_data.Followed.Select(f => ByLogin(f.Login)).Where(u => u.LiveSince != null).Take(first).Select(StreamJson)),
-                ("GET", "channels/followers") => Followers(q["broadcaster_id"], first),
+                ("GET", "channels/followers") => Followers(q["broadcaster_id"], q["user_id"], first),
                 ("GET", "subscriptions") => Subscriptions(q["broadcaster_id"], first),
                 ("POST", "channels/commercial") => Commercial(body),
                 ("POST", "raids") => Raid(q["from_broadcaster_id"], q["to_broadcaster_id"]),
@@ -301,9 +301,9 @@ public sealed partial class TwitchServer : IDisposable
         return Results.NoContent();
     }
 
-    private IResult Followers(string broadcasterId, int first)
+    private IResult Followers(string broadcasterId, string userId, int first)
     {
-        var followers = broadcasterId != _streamer.Id ? [] : _data.Followers.Select(ByLogin).ToArray();
+        var followers = broadcasterId != _streamer.Id ? [] : _data.Followers.Select(ByLogin).Where(u => userId == null || u.Id == userId).ToArray();
         var data = followers.Take(first).Select(u => new { user_id = u.Id, user_login = u.Login, user_name = u.Name });
         return Results.Json(new { data, total = followers.Length, pagination = new { } });
     }

@@ -1,3 +1,4 @@
+using OAuth.Core;
 using TwitchHelix;
 using TwitchLib.Api;
 using TwitchLib.Client.Enums;
@@ -78,5 +79,37 @@ public class TwitchHelixApiTests : IDisposable
         Assert.Equal(480, (await _helix.StartCommercial(CommercialLength.Seconds30)).RetryAfter);
         Assert.Null(await _helix.StartCommercial(CommercialLength.Seconds60));
         Assert.Equal("Error Commercial Cooldown", log.Last());
+    }
+
+    [Fact]
+    public async Task UserFollowsChannelAsksTheUsersOwnChannel()
+    {
+        await _helix.InitAsync(_standIn.Twitch.IssueToken("client1", "moderator:read:followers"));
+
+        Assert.True(await _helix.UserFollowsChannel((await _helix.GetUser("quietfox")).Id));
+        Assert.False(await _helix.UserFollowsChannel((await _helix.GetUser("riverbeat")).Id));
+    }
+
+    [Fact]
+    public async Task StartRaidToAnUnknownChannelReportsTheError()
+    {
+        var errors = new List<string>();
+        _helix.Error += (message, _) => errors.Add(message);
+        await _helix.InitAsync(_standIn.Twitch.IssueToken("client1", "channel:manage:raids"));
+
+        await _helix.StartRaid("nobody here");
+
+        Assert.Equal(["Error channel not found: nobody here"], errors);
+    }
+
+    [Fact]
+    public async Task UpdateTokenKeepsTheTokensScopesForTheScopeCheck()
+    {
+        // The token object names a scope that Twitch did not grant, so the check finds it missing.
+        var token = _standIn.Twitch.IssueToken("client1", "channel:manage:broadcast");
+        Assert.True(await _helix.UpdateToken(new AccessTokenObject { access_token = token, scope = ["channel:manage:broadcast", "clips:edit"] }));
+
+        var (valid, hasAll, _) = await _helix.ValidateTokenAsync();
+        Assert.Equal((true, false), (valid, hasAll));
     }
 }
