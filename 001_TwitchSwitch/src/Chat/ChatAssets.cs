@@ -18,8 +18,8 @@ namespace Twitch_Switch.Chat
   public sealed class ChatAssets
   {
     /// <summary>
-    /// One client is shared by every instance and request. A 15 s timeout throws a cancellation
-    /// exception, which the per-source handlers let through and LoadAsync swallows without logging.
+    /// One client is shared by every instance and request. A 15 s timeout fails only its own
+    /// source, which the per-source handler logs; only the caller's cancellation goes through.
     /// </summary>
     private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
@@ -140,7 +140,7 @@ namespace Twitch_Switch.Chat
           list.Add((name, SevenTvUrl(host, id, animated)));
         }
       }
-      catch (Exception ex) when (ex is not OperationCanceledException)
+      catch (Exception ex) when (!ct.IsCancellationRequested)
       { Logger.Log("7TV emotes fetch failed: " + ex.Message); }
       return list;
     }
@@ -193,7 +193,7 @@ namespace Twitch_Switch.Chat
         if (channel && root.Arr("channelEmotes", out var channelEmotes)) AddBttv(channelEmotes, list);
         if (channel && root.Arr("sharedEmotes", out var sharedEmotes)) AddBttv(sharedEmotes, list);
       }
-      catch (Exception ex) when (ex is not OperationCanceledException)
+      catch (Exception ex) when (!ct.IsCancellationRequested)
       { Logger.Log("BTTV emotes fetch failed: " + ex.Message); }
       return list;
     }
@@ -235,7 +235,7 @@ namespace Twitch_Switch.Chat
           }
         }
       }
-      catch (Exception ex) when (ex is not OperationCanceledException)
+      catch (Exception ex) when (!ct.IsCancellationRequested)
       { Logger.Log("FFZ emotes fetch failed: " + ex.Message); }
       return list;
     }
@@ -275,7 +275,7 @@ namespace Twitch_Switch.Chat
           }
         }
       }
-      catch (Exception ex) when (ex is not OperationCanceledException)
+      catch (Exception ex) when (!ct.IsCancellationRequested)
       { Logger.Log("Twitch badges fetch failed: " + ex.Message); }
       return list;
     }

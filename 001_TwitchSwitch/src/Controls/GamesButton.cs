@@ -33,7 +33,7 @@ public class GamesButton : Button
     }
 
     public static readonly DependencyProperty MyColorProperty = DependencyProperty.Register(
-        "MyColor", typeof(Color), typeof(GamesButton), new UIPropertyMetadata(null));
+        "MyColor", typeof(Color), typeof(GamesButton), new UIPropertyMetadata(default(Color)));
 
     public Color MyColor
     {
@@ -56,7 +56,7 @@ public class GamesButton : Button
     }
 
     public static readonly DependencyProperty GridVisibilityProperty = DependencyProperty.Register(
-        "GridVisibility", typeof(Visibility), typeof(GamesButton), new UIPropertyMetadata(null));
+        "GridVisibility", typeof(Visibility), typeof(GamesButton), new UIPropertyMetadata(Visibility.Visible));
 
     public Visibility GridVisibility
     {
@@ -66,7 +66,7 @@ public class GamesButton : Button
 
     public static readonly DependencyProperty UpdateBtnVisibilityProperty =
         DependencyProperty.Register("UpdateBtnVisibility", typeof(Visibility), typeof(GamesButton),
-            new UIPropertyMetadata(null));
+            new UIPropertyMetadata(Visibility.Visible));
 
     public Visibility UpdateBtnVisibility
     {
@@ -76,7 +76,7 @@ public class GamesButton : Button
 
     public static readonly DependencyProperty ButtonsVisibilityProperty =
         DependencyProperty.Register("ButtonsVisibility", typeof(Visibility), typeof(GamesButton),
-            new UIPropertyMetadata(null));
+            new UIPropertyMetadata(Visibility.Visible));
 
     public Visibility ButtonsVisibility
     {
@@ -86,7 +86,7 @@ public class GamesButton : Button
 
     public static readonly DependencyProperty PromoBannerVisibilityProperty =
         DependencyProperty.Register("PromoBannerVisibility", typeof(Visibility), typeof(GamesButton),
-            new UIPropertyMetadata(null));
+            new UIPropertyMetadata(Visibility.Visible));
 
     public Visibility PromoBannerVisibility
     {
@@ -95,8 +95,8 @@ public class GamesButton : Button
     }
 
     /// <summary>
-    /// Unlike the other visibility properties, this one has a real default of Collapsed, so the
-    /// new-promo marker stays hidden unless a value is set.
+    /// Unlike the other visibility properties (Visible by default), this one defaults to Collapsed,
+    /// so the new-promo marker stays hidden unless a value is set.
     /// </summary>
     public static readonly DependencyProperty NewPromoVisibilityProperty =
         DependencyProperty.Register("NewPromoVisibility", typeof(Visibility), typeof(GamesButton),

@@ -21,7 +21,7 @@ namespace Twitch_Switch.Helper
                 try
                 {
                     entrys.Clear();
-                    var wc = new WebClient();
+                    using var wc = new WebClient();
                     var res = Newtonsoft.Json.JsonConvert.DeserializeObject<ObservableCollection<PromotionModel>>(wc.DownloadString(new Uri("http://203.0.113.10:3003/promotion")));
                     foreach (var item in res)
                     {

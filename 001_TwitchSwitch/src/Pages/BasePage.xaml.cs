@@ -37,12 +37,10 @@ namespace Twitch_Switch.Pages
         }
 
         /// <summary>
-        /// The out animation is awaited first, then the in animation, so the two never run at the
-        /// same time.
+        /// A loaded page plays its load animation only; the unload animation is for leaving.
         /// </summary>
         private async void BasePage_Loaded(object sender, RoutedEventArgs e)
         {
-            await AnimateOut();
             await AnimateIn();
         }
 

@@ -287,28 +287,28 @@ namespace Twitch_Switch.Remote
             _connection.On("StartStream", () =>
             {
                 if (!Properties.Settings.Default.AllowStreamControl) return;
-                if (!_obs.IsConnected) return;
+                if (!_obs.IsConnected || _obs.GetStreamingActive()) return;
                 _obs.ToggleStream();
                 Raise("StartStream", null);
             });
             _connection.On("StopStream", () =>
             {
                 if (!Properties.Settings.Default.AllowStreamControl) return;
-                if (!_obs.IsConnected) return;
+                if (!_obs.IsConnected || !_obs.GetStreamingActive()) return;
                 _obs.ToggleStream();
                 Raise("StopStream", null);
             });
             _connection.On("StartRecord", () =>
             {
                 if (!Properties.Settings.Default.AllowRecordControl) return;
-                if (!_obs.IsConnected) return;
+                if (!_obs.IsConnected || _obs.GetRecordingActive()) return;
                 _obs.ToggleRecord();
                 Raise("StartRecord", null);
             });
             _connection.On("StopRecord", () =>
             {
                 if (!Properties.Settings.Default.AllowRecordControl) return;
-                if (!_obs.IsConnected) return;
+                if (!_obs.IsConnected || !_obs.GetRecordingActive()) return;
                 _obs.ToggleRecord();
                 Raise("StopRecord", null);
             });

@@ -12,8 +12,8 @@ namespace Twitch_Switch.Remote
         // Cap the maximum reconnect interval at 2 minutes
         private static readonly TimeSpan MaxDelay = TimeSpan.FromMinutes(2);
 
-        // Shared RNG so simultaneous reconnects don't synchronize
-        private static readonly Random _rng = new();
+        // Shared RNG so simultaneous reconnects don't synchronize (Random.Shared is thread-safe)
+        private static readonly Random _rng = Random.Shared;
 
         public TimeSpan? NextRetryDelay(RetryContext retryContext)
         {

@@ -85,9 +85,14 @@ public sealed class TwitchTokenGenerator : IDisposable
       $"https://id.twitch.tv/oauth2/authorize?client_id={_clientId}&redirect_uri={_redirectUri}&response_type=code&scope={escaped}");
 
     // Timer callbacks pass a null state. That makes RefreshToken validate first and only refresh
-    // when the token is invalid.
+    // when the token is invalid. A failed refresh (no network or back end) is logged, as the
+    // callback has no caller to throw to.
     _refreshTimer = new Timer(
-      async _ => await RefreshToken(null),
+      async _ =>
+      {
+        try { await RefreshToken(null); }
+        catch (Exception ex) { _log.LogError("TwitchTokenGenerator.RefreshToken", ex); }
+      },
       null,
       TimeSpan.FromMinutes(30),
       TimeSpan.FromMinutes(30));
@@ -202,7 +207,11 @@ public sealed class TwitchTokenGenerator : IDisposable
   {
     // The semaphore together with _webServerRunning lets only one login run at a time. Overlapping
     // calls return null at once and do not call the handler.
-    await _webServerLock.WaitAsync();
+    if (!await _webServerLock.WaitAsync(0))
+    {
+      _log.Log("TokenGenerator: web server already running");
+      return null;
+    }
     try
     {
       if (_webServerRunning)
@@ -263,6 +272,7 @@ public sealed class TwitchTokenGenerator : IDisposable
       var buffer = Encoding.UTF8.GetBytes(responseText);
       context.Response.ContentLength64 = buffer.Length;
       context.Response.OutputStream.Write(buffer, 0, buffer.Length);
+      context.Response.Close();
 
       var code = context.Request.QueryString["code"];
       var returnedState = context.Request.QueryString["state"];

@@ -208,9 +208,9 @@ namespace Twitch_Switch.ViewModels
                // A web failure restarts the connectivity check.
                MainWindowViewModel.InternetCheck.Start();
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                NewError("Search Category", e);
             }
         }
 
@@ -229,6 +229,7 @@ namespace Twitch_Switch.ViewModels
 
             foreach (Process process in Process.GetProcesses())
             {
+                using var processHandle = process;
                 // Processes without a main window title are skipped.
                 if (process.MainWindowTitle != string.Empty)
                 {
@@ -320,15 +321,9 @@ namespace Twitch_Switch.ViewModels
 
             if (File.Exists(MainWindowViewModel.JsonNewGamesCollection))
             {
-                // The file is read on a background task that is not awaited, so NewGamesCollection
-                // may be replaced after this method returns and after the comparison below has
-                // run.
-                Task.Run(() =>
-                {
-                    ObservableCollection<BaseGamesModel>? newGamesCollection = JsonConvert.DeserializeObject<ObservableCollection<BaseGamesModel>>(File.ReadAllText(MainWindowViewModel.JsonNewGamesCollection))!;
-                    NewGamesCollection = newGamesCollection;
-                    return newGamesCollection;
-                });
+                // The file is read before the comparison below, so it compares the stored list.
+                ObservableCollection<BaseGamesModel>? newGamesCollection = JsonConvert.DeserializeObject<ObservableCollection<BaseGamesModel>>(File.ReadAllText(MainWindowViewModel.JsonNewGamesCollection))!;
+                NewGamesCollection = newGamesCollection;
             }
 
             if (File.Exists(MainWindowViewModel.JsonNewGamesCollection))
@@ -348,7 +343,8 @@ namespace Twitch_Switch.ViewModels
                 // loop.
                 foreach (BaseGamesModel item in NewGamesCollection.ToList())
                 {
-                    if (GamesCollection.Any(x => x.Equals(item)))
+                    // Before the known games are loaded there is nothing to compare with.
+                    if (GamesCollection?.Any(x => x.Equals(item)) == true)
                     {
                         Application.Current.Dispatcher.Invoke(() => NewGamesCollection.Remove(item));
 
@@ -356,8 +352,9 @@ namespace Twitch_Switch.ViewModels
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                NewError("Compare New Games", e);
             }
         }
 

@@ -94,7 +94,7 @@ public partial class DashboardPageViewModel : BaseViewModel
 
     /// <summary>
     /// Async void, so a lacking OAuth scope is handled here and marks the login as bad; other
-    /// exceptions are not caught.
+    /// exceptions are reported, as nothing awaits this.
     /// </summary>
     private static async void RefreshHostRaidList(object obj)
     {
@@ -105,6 +105,10 @@ public partial class DashboardPageViewModel : BaseViewModel
         catch (BadScopeException)
         {
             MainWindowViewModel.Instance.BadLogin = true;
+        }
+        catch (Exception ex)
+        {
+            Error.NewError(nameof(RefreshHostRaidList), ex);
         }
     }
 
@@ -136,6 +140,10 @@ public partial class DashboardPageViewModel : BaseViewModel
             catch (BadScopeException)
             {
                 MainWindowViewModel.Instance.BadLogin = true;
+            }
+            catch (Exception ex)
+            {
+                Error.NewError(nameof(Loaded), ex);
             }
         }
         else

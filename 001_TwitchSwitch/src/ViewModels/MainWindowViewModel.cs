@@ -211,7 +211,6 @@ namespace Twitch_Switch.ViewModels
         private static DateTime _rateLimitedUntil;
         private const int RateLimitCooldownSeconds = 60;
         private static string ProcessName;
-        private static List<string> errorMsg;
 
         public TwitchSwitchOptionsModel TwitchSwitchOptionsModel { get; set; } = new TwitchSwitchOptionsModel();
         public ObservableCollection<TwitchSwitchOptionsModel> OptionsCollection { get; set; } = new ObservableCollection<TwitchSwitchOptionsModel>();
@@ -362,9 +361,9 @@ namespace Twitch_Switch.ViewModels
 
         public static async void AddOnlineUser()
         {
-            // errorMsg is rebuilt on every call as a trail of breadcrumbs. If a later step throws,
-            // the catch appends the whole trail to the error entry.
-            errorMsg = new();
+            // errorMsg is each call's own trail of breadcrumbs. If a later step throws, the catch
+            // appends the whole trail to the error entry.
+            List<string> errorMsg = new();
             try
             {
                 // Without a token, only the online-user count is fetched. Nothing about this
@@ -716,7 +715,7 @@ namespace Twitch_Switch.ViewModels
             }
             catch (Exception)
             {
-                _statusTimerInterval = 5000;
+                TwitchStatusTimer.Interval = 5000;
                 Instance.Status = "Not connected! Options => Login to connect with your twitch account";
             }
         }
@@ -732,7 +731,7 @@ namespace Twitch_Switch.ViewModels
             OptionsPageViewModel.OptionsModel.IsCommercialEnabled = await TwitchHelixApi.IsPartnerAffiliate().ConfigureAwait(true);
         }
 
-        public async Task GetUserNameAsync()
+        public async Task GetUserNameAsync(bool retry = true)
         {
             try
             {
@@ -747,11 +746,11 @@ namespace Twitch_Switch.ViewModels
 
                 // When ValidateToken reports true, the token is refreshed and the lookup runs once
                 // more before any user data is read.
-                if (await TwitchHelixApi.ValidateToken(Properties.Settings.Default.AccessToken))
+                if (retry && await TwitchHelixApi.ValidateToken(Properties.Settings.Default.AccessToken))
                 {
                     await RefreshToken();
                     // Retry once after refresh
-                    await GetUserNameAsync();
+                    await GetUserNameAsync(false);
                     return;
                 }
 
@@ -1355,7 +1354,7 @@ namespace Twitch_Switch.ViewModels
                     }
                     catch (DirectoryNotFoundException)
                     {
-                        OptionsModel.FilePathCollection.ToList().Remove(item);
+                        Application.Current.Dispatcher.Invoke(() => OptionsModel.FilePathCollection.Remove(item));
                     }
                     catch (Exception) { }
                 }
@@ -1388,7 +1387,8 @@ namespace Twitch_Switch.ViewModels
                         OptionsModel.FilePathCollection = JsonConvert.DeserializeObject<ObservableCollection<FolderPathModel>>(System.IO.File.ReadAllText(JsonScanLocationsCollection));
                         foreach (FolderPathModel item in OptionsModel.FilePathCollection.ToList())
                         {
-                            foreach (string directory in Directory.GetDirectories(item.Directory))
+                            // A location that is gone or unreachable is passed over, so the others are still scanned.
+                            foreach (string directory in Directory.Exists(item.Directory) ? Directory.GetDirectories(item.Directory) : Array.Empty<string>())
                             {
                                 // Each subfolder has its own try, so one unreadable folder does
                                 // not end the whole scan.
@@ -1404,10 +1404,11 @@ namespace Twitch_Switch.ViewModels
                                         // Every executable found is matched against the known
                                         // games. Skipping the app's own entry keeps it out of the
                                         // library.
-                                        BaseGamesItem = GetBaseGames(Path.GetFileName(exePath));
-                                        if (BaseGamesItem == null || BaseGamesItem.application == "Twitch Switch")
+                                        // A local, as the process timer sets BaseGamesItem meanwhile.
+                                        BaseGamesModel baseGame = GetBaseGames(Path.GetFileName(exePath));
+                                        if (baseGame == null || baseGame.application == "Twitch Switch")
                                             continue;
-                                        if (!MainPageViewModel.UserGamesCollection.Any(item => item.Equals(BaseGamesItem)))
+                                        if (!MainPageViewModel.UserGamesCollection.Any(item => item.Equals(baseGame)))
                                         {
                                             Application.Current.Dispatcher.Invoke(new Action(() =>
                                             {
@@ -1415,10 +1416,10 @@ namespace Twitch_Switch.ViewModels
                                                 new UserGames
                                                 {
                                                     popularity = popcounter,
-                                                    application = BaseGamesItem.application,
-                                                    category = BaseGamesItem.category,
-                                                    boxArtUrl = BaseGamesItem.boxArtUrl,
-                                                    executables = BaseGamesItem.executables
+                                                    application = baseGame.application,
+                                                    category = baseGame.category,
+                                                    boxArtUrl = baseGame.boxArtUrl,
+                                                    executables = baseGame.executables
                                                 });
                                                 numberOfGames++;
                                                 if (MainPageViewModel.UserGamesCollection.Count < 6)

@@ -80,10 +80,16 @@ public class OptionsPageViewModel : BaseViewModel
                 // CommercialDurat is stored as an index from 0 to 5; GetDuration turns it into
                 // seconds, for example 2 becomes 90.
                 var commercialDuration = (CommercialLength)GetDuration(Settings.Default.CommercialDurat);
-                await MainWindowViewModel.TwitchHelixApi.StartCommercial(commercialDuration);
-                // GetDuration overwrote the setting with seconds, so SetDuration must run straight
-                // after to restore the index before saving.
-                SetDuration();
+                try
+                {
+                    await MainWindowViewModel.TwitchHelixApi.StartCommercial(commercialDuration);
+                }
+                finally
+                {
+                    // GetDuration overwrote the setting with seconds, so SetDuration must run straight
+                    // after, also when the ad fails, to restore the index before saving.
+                    SetDuration();
+                }
             }
         }
         catch (InternalServerErrorException ex)
@@ -513,8 +519,7 @@ public class OptionsPageViewModel : BaseViewModel
                 Twitch_Switch.Promotions.Promotion.RemovePromotion();
                 if (File.Exists(dialog.FileName))
                 {
-                    File.Delete(dialog.FileName);
-                    File.Copy(MainWindowViewModel.JsonUserGamesCollection, dialog.FileName);
+                    File.Copy(MainWindowViewModel.JsonUserGamesCollection, dialog.FileName, true);
                 }
                 else
                 {
@@ -542,11 +547,10 @@ public class OptionsPageViewModel : BaseViewModel
 
             if (dialog.ShowDialog() == true)
             {
-                // File.Copy will not overwrite by default, so an existing target is deleted first.
+                // An existing target is overwritten by the copy itself, so a failed copy leaves it in place.
                 if (File.Exists(MainWindowViewModel.JsonUserGamesCollection))
                 {
-                    File.Delete(MainWindowViewModel.JsonUserGamesCollection);
-                    File.Copy(dialog.FileName, MainWindowViewModel.JsonUserGamesCollection);
+                    File.Copy(dialog.FileName, MainWindowViewModel.JsonUserGamesCollection, true);
                 }
                 else
                 {

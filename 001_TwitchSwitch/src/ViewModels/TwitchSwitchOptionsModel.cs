@@ -13,13 +13,12 @@ namespace Twitch_Switch.ViewModels
         [ObservableProperty]
         private bool _sendChatMessage;
 
-        private bool _showWelcomeMessage;
+        private bool _showWelcomeMessage = true;
 
         public bool ShowWelcomeMessage
         {
-            // The getter assigns true and returns it, so the property always reads true whatever
-            // was set.
-            get => _showWelcomeMessage = true;
+            // True until the options turn it off.
+            get => _showWelcomeMessage;
             set
             {
                 _showWelcomeMessage= value;

@@ -145,6 +145,17 @@ public sealed class BackendTests : IDisposable
             Printed($"{streamer} ReportActiveScene \"Just Chatting\"");
             Assert.Equal("Just Chatting", service.GetCurrentScene());
 
+            // Start and stop are no toggles: a second start keeps the stream on, a second stop keeps it off.
+            // The client runs the commands in order, so the scene report after them marks their end.
+            foreach (var (method, scene) in new[] { ("StartStream", "Game"), ("StopStream", "Overlay") })
+            {
+                await _backend.Command($"{method} \"{streamer}\"");
+                await _backend.Command($"{method} \"{streamer}\"");
+                await _backend.Command($"SetScene \"{streamer}\" {scene}");
+                Printed($"{streamer} ReportActiveScene \"{scene}\"");
+                Assert.Equal(method == "StartStream", service.GetStreamingActive());
+            }
+
             // A command with a JSON payload needs the Newtonsoft protocol on both ends.
             await _backend.Command($"Command \"{streamer}\" Greet {{\"text\":\"hi\"}}");
             (string name, JObject payload) command;

@@ -77,6 +77,8 @@ public class TokenGeneratorTests : IDisposable
         var login = _generator.StartLogin();
         var url = await OpenedUrl();
         Assert.StartsWith("https://id.twitch.tv/oauth2/authorize?client_id=client-id&redirect_uri=http://localhost:61324", url);
+        // A second login meanwhile (as after two failed refreshes) ends at once, with no token.
+        Assert.Null(await _generator.StartWebServer().WaitAsync(TimeSpan.FromSeconds(1)));
 
         var sent = state(Regex.Match(url, "&state=([0-9A-F]{64})$").Groups[1].Value);
         await Browse("http://localhost:61324/?code=the-code&state=" + sent, login);

@@ -18,10 +18,11 @@ namespace DiscoBot.Helper
             Token = token;
             if (Irc == null)
             {
-                Irc = new IrcClient();
+                // The token goes out as the password, so the connection is TLS (port 6697).
+                Irc = new IrcClient { UseSsl = true };
                 Irc.OnConnected += Irc_OnConnected;
                 Irc.OnJoin += Irc_OnJoin;
-                Irc.Connect(new string[] { "irc.chat.twitch.tv" }, 6667);
+                Irc.Connect(new string[] { "irc.chat.twitch.tv" }, 6697);
             }
         }
 
