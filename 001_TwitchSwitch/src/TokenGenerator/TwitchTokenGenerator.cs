@@ -60,7 +60,6 @@ public sealed class TwitchTokenGenerator : IDisposable
   private readonly Timer _refreshTimer;
   private readonly SemaphoreSlim _webServerLock = new(1, 1);
 
-  private bool _webServerRunning;
   private HttpListener? _listener;
 
   private string _accessToken = string.Empty;
@@ -205,8 +204,8 @@ public sealed class TwitchTokenGenerator : IDisposable
 
   public async Task<AccessToken?> StartWebServer()
   {
-    // The semaphore together with _webServerRunning lets only one login run at a time. Overlapping
-    // calls return null at once and do not call the handler.
+    // The semaphore lets only one login run at a time. Overlapping calls return null at once and
+    // do not call the handler.
     if (!await _webServerLock.WaitAsync(0))
     {
       _log.Log("TokenGenerator: web server already running");
@@ -214,13 +213,6 @@ public sealed class TwitchTokenGenerator : IDisposable
     }
     try
     {
-      if (_webServerRunning)
-      {
-        _log.Log("TokenGenerator: web server already running");
-        return null;
-      }
-
-      _webServerRunning = true;
       _listener?.Close();
       _listener = new HttpListener();
       _listener.Prefixes.Clear();
@@ -332,9 +324,8 @@ public sealed class TwitchTokenGenerator : IDisposable
     }
     finally
     {
-      // Reset in finally so that a later login can start after any outcome, including an
+      // Released in finally so that a later login can start after any outcome, including an
       // exception.
-      _webServerRunning = false;
       _webServerLock.Release();
     }
   }

@@ -324,10 +324,6 @@ namespace Twitch_Switch.ViewModels
                 // The file is read before the comparison below, so it compares the stored list.
                 ObservableCollection<BaseGamesModel>? newGamesCollection = JsonConvert.DeserializeObject<ObservableCollection<BaseGamesModel>>(File.ReadAllText(MainWindowViewModel.JsonNewGamesCollection))!;
                 NewGamesCollection = newGamesCollection;
-            }
-
-            if (File.Exists(MainWindowViewModel.JsonNewGamesCollection))
-            {
                 CompareCollectionsRemoveItem();
             }
         }

@@ -517,14 +517,7 @@ public class OptionsPageViewModel : BaseViewModel
                 // The promotion entry is removed before the copy so it is not exported, then added
                 // back afterwards.
                 Twitch_Switch.Promotions.Promotion.RemovePromotion();
-                if (File.Exists(dialog.FileName))
-                {
-                    File.Copy(MainWindowViewModel.JsonUserGamesCollection, dialog.FileName, true);
-                }
-                else
-                {
-                    File.Copy(MainWindowViewModel.JsonUserGamesCollection, dialog.FileName);
-                }
+                File.Copy(MainWindowViewModel.JsonUserGamesCollection, dialog.FileName, true);
                 Twitch_Switch.Promotions.Promotion.AddPromotion(MainPageViewModel.UserGamesCollection);
             }
         }
@@ -548,14 +541,7 @@ public class OptionsPageViewModel : BaseViewModel
             if (dialog.ShowDialog() == true)
             {
                 // An existing target is overwritten by the copy itself, so a failed copy leaves it in place.
-                if (File.Exists(MainWindowViewModel.JsonUserGamesCollection))
-                {
-                    File.Copy(dialog.FileName, MainWindowViewModel.JsonUserGamesCollection, true);
-                }
-                else
-                {
-                    File.Copy(dialog.FileName, MainWindowViewModel.JsonUserGamesCollection);
-                }
+                File.Copy(dialog.FileName, MainWindowViewModel.JsonUserGamesCollection, true);
                 // Reloads the game list in the background after the file is replaced.
                 Task.Run(() => { MainPageViewModel.LoadUserGamesCollection(); });
             }
