@@ -1508,7 +1508,7 @@ namespace Twitch_Switch.ViewModels
         private string GetCurrentProcessName()
         {
             // This uses the exe name of the window currently in focus
-            var activeProcess = ForgroundWindow.GetActiveProcess();
+            using var activeProcess = ForgroundWindow.GetActiveProcess();
             // With no foreground process, this returns just ".exe", which matches no game.
             return activeProcess?.ProcessName + ".exe";
         }
