@@ -74,7 +74,7 @@ namespace InternetPing
                 Ping(address);
             });
 
-            CheckInternetTimer.Elapsed += delegate (object g, ElapsedEventArgs h)
+            CheckInternetTimer.Elapsed += delegate (object sender, ElapsedEventArgs e)
             {
                 Task.Run(() =>
                 {
@@ -102,16 +102,16 @@ namespace InternetPing
 
                 CanRetry = false;
 
-                PingReply send = pingSender.Send(address, 1000, buffer);
+                PingReply reply = pingSender.Send(address, 1000, buffer);
 
                 // Once a connection has been reported, later successful pings stop here without
                 // raising Internet again; a failed reply or an exception from Send sets it to false.
-                if (IsConnected == oldvalue && oldvalue == true && send.Status == IPStatus.Success)
+                if (IsConnected == oldvalue && oldvalue == true && reply.Status == IPStatus.Success)
                 {
                     return;
                 }
 
-                IsConnected = send.Status == IPStatus.Success;
+                IsConnected = reply.Status == IPStatus.Success;
                 // After a reply, timer checks come every 5 seconds instead of 20.
                 CheckInternetTimer.Interval = 5000;
 

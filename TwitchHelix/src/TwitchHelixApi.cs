@@ -64,9 +64,9 @@ namespace TwitchHelix
             return $"{to.Scheme}://{to.Authority}" + new Uri(address).PathAndQuery;
         }
 
-        protected virtual void OnLog(string error)
+        protected virtual void OnLog(string message)
         {
-            Log?.Invoke(error);
+            Log?.Invoke(message);
         }
 
         public TwitchHelixApi(ITwitchAPI api, string token, string clientId, ITwitchClient? client = null)
@@ -425,14 +425,14 @@ namespace TwitchHelix
         {
             try
             {
-                var getUser = await GetUser(channel);
-                if (getUser is null)
+                var user = await GetUser(channel);
+                if (user is null)
                 {
                     Error?.Invoke("Error channel not found: " + channel, null);
                     return;
                 }
                 // Only scope errors are caught and reported. Other exceptions reach the caller.
-                await this._api.Helix.Raids.StartRaidAsync(UserId, getUser.Id);
+                await this._api.Helix.Raids.StartRaidAsync(UserId, user.Id);
             }
             catch (BadScopeException ex)
             {
@@ -617,13 +617,13 @@ namespace TwitchHelix
                 OnLog("no category default image");
                 return defaultArt;
             }
-            var retVal = await GetGame(name);
-            if (retVal == null)
+            var games = await GetGame(name);
+            if (games == null)
             {
                 OnLog("No Game Found");
                 return defaultArt;
             }
-            foreach (var game in retVal.Games)
+            foreach (var game in games.Games)
             {
                 // The name must match exactly, case included. Otherwise the default 404 art is
                 // returned even though a game was found.
@@ -631,9 +631,9 @@ namespace TwitchHelix
                 {
                     // Fills the size placeholder in the box-art template. With the defaults,
                     // "-{width}x{height}" becomes "-175x247".
-                    string retGamename = game.BoxArtUrl.Replace("-{width}x{height}", "-" + width + "x" + height);
-                    OnLog("BoxArtUrl: " + retGamename);
-                    return retGamename;
+                    string boxArtUrl = game.BoxArtUrl.Replace("-{width}x{height}", "-" + width + "x" + height);
+                    OnLog("BoxArtUrl: " + boxArtUrl);
+                    return boxArtUrl;
                 }
             }
             return defaultArt;
@@ -668,14 +668,14 @@ namespace TwitchHelix
         {
             ValideUserId();
 
-            var retVal = await _api.Helix.Streams.GetStreamsAsync(null, 20, null, null, new List<string>() { UserId });
-            if (retVal == null)
+            var streams = await _api.Helix.Streams.GetStreamsAsync(null, 20, null, null, new List<string>() { UserId });
+            if (streams == null)
             {
                 OnLog("Stream Live Error Something went rong with the request");
                 return false;
             }
             // Any stream entry for the account counts as live.
-            bool isLive = retVal.Streams.Length != 0;
+            bool isLive = streams.Streams.Length != 0;
             OnLog("Stream Live: " + isLive.ToString());
             return isLive;
         }
@@ -757,13 +757,13 @@ namespace TwitchHelix
 
         public async Task<GetGlobalEmotesResponse> GetAllEmotes()
         {
-            var emote = await _api.Helix.Chat.GetGlobalEmotesAsync();
+            var emotes = await _api.Helix.Chat.GetGlobalEmotesAsync();
 
-            foreach (var emotes in emote.GlobalEmotes)
+            foreach (var emote in emotes.GlobalEmotes)
             {
-                OnLog("Emote: " + emotes.Name);
+                OnLog("Emote: " + emote.Name);
             }
-            return emote;
+            return emotes;
         }
 
         public async Task<GetChannelFollowersResponse> GetFollower()
@@ -913,12 +913,12 @@ namespace TwitchHelix
 
         public async Task<bool> UserFollowsChannel(string userId)
         {
-            var command = await this._api.Helix.Channels.GetChannelFollowersAsync(UserId, userId);
+            var followers = await this._api.Helix.Channels.GetChannelFollowersAsync(UserId, userId);
 
             bool isAFollower = false;
-            if (command.Data.Length != 0)
+            if (followers.Data.Length != 0)
             {
-                foreach (var follower in command.Data)
+                foreach (var follower in followers.Data)
                 { 
                     isAFollower = true;
                 }

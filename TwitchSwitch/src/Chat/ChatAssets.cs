@@ -156,7 +156,7 @@ namespace Twitch_Switch.Chat
       var preferred = animated ? "2x.gif" : "2x.png";
       if (host.Arr("files", out var files))
       {
-        string exact = null, anyGif = null, anyPng = null;
+        string exact = null, anyInFormat = null, anyPng = null;
         foreach (var file in files.EnumerateArray())
         {
           var name = file.Str("name");
@@ -168,12 +168,12 @@ namespace Twitch_Switch.Chat
           if (isFormat && string.Equals(name, preferred, StringComparison.OrdinalIgnoreCase) && exact == null) exact = name;
           // This holds the first file in the wanted format, which is a PNG when the emote is not
           // animated.
-          if (isFormat && anyGif == null) anyGif = name;
+          if (isFormat && anyInFormat == null) anyInFormat = name;
           if (string.Equals(fileFormat, "PNG", StringComparison.OrdinalIgnoreCase) && anyPng == null) anyPng = name;
         }
         // For example, an animated emote with files 1x.gif, 2x.gif and 1x.png picks 2x.gif. One
         // with only 1x.png picks 1x.png.
-        var chosen = exact ?? anyGif ?? anyPng;
+        var chosen = exact ?? anyInFormat ?? anyPng;
         if (chosen != null) return baseUrl + "/" + chosen;
       }
       // With no usable file list, the name is assumed to be 2x in the wanted format.

@@ -26,23 +26,23 @@ namespace Twitch_Switch.Promotions
                 // A network or parse failure is swallowed and yields an empty list, so a refetch
                 // is tried on the next call.
                 string jsonString = await _http.GetStringAsync(Helper.ServerAddress.Backend("https://promotions.example/api/promotion"));
-                ObservableCollection<PromotionModel> msgs = JsonConvert.DeserializeObject<ObservableCollection<PromotionModel>>(jsonString);
+                ObservableCollection<PromotionModel> promotions = JsonConvert.DeserializeObject<ObservableCollection<PromotionModel>>(jsonString);
 
-                foreach (PromotionModel msg in msgs)
+                foreach (PromotionModel promotion in promotions)
                 {
                     // Games the user already has are never promoted.
-                    if (!userGamesCollection.Any(x => x.application == msg.Name))
+                    if (!userGamesCollection.Any(x => x.application == promotion.Name))
                     {
                         if (MainWindowViewModel.Instance.Location != "nolocation")
                         {
                             // Location is a comma-separated list matched exactly; the value "all"
                             // matches any location.
-                            if (!msg.Location.Split(',').Any(x => x == MainWindowViewModel.Instance.Location) && msg.Location != "all")
+                            if (!promotion.Location.Split(',').Any(x => x == MainWindowViewModel.Instance.Location) && promotion.Location != "all")
                                 continue;
                         }
 
                         // Adds on the UI thread, because the collection may be bound.
-                        System.Windows.Application.Current.Dispatcher.Invoke(() => { entrys.Add(msg); });
+                        System.Windows.Application.Current.Dispatcher.Invoke(() => { entrys.Add(promotion); });
                     }
                 }
             }

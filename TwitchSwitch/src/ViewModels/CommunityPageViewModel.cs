@@ -41,7 +41,7 @@ namespace Twitch_Switch.ViewModels
         private static bool TimerWired = false;
 
         public RelayCommand LoadedCommand { get; set; } = new(Loaded);
-        private static int timer = 0;
+        private static int instanceCount = 0;
 
         /// <summary>
         /// The "loaded" argument refreshes right away and starts the timer; any other value stops
@@ -71,7 +71,7 @@ namespace Twitch_Switch.ViewModels
                 LiveStreamTimer.Elapsed += (sender, e) => RefreshLiveStreams();
                 TimerWired = true;
             }
-            timer++;
+            instanceCount++;
         }
 
         public static async void RefreshLiveStreams()
@@ -133,7 +133,7 @@ namespace Twitch_Switch.ViewModels
                 if (_current is not null)
                 {
                     // HasLivestreams is true when at least one listed user is live.
-                    _current.HasLivestreams = ShowEmptyCollectionWarning();
+                    _current.HasLivestreams = AnyUserLive();
                 }
             }
             catch (Exception e)
@@ -146,7 +146,7 @@ namespace Twitch_Switch.ViewModels
             }
         }
 
-        public static bool ShowEmptyCollectionWarning()
+        public static bool AnyUserLive()
         {
             if (CommunityStreamCollection.Any(x => x.status))
             {

@@ -154,11 +154,11 @@ public partial class DashboardPageViewModel : BaseViewModel
 
     private static void GotKeyboardFocus(object obj)
     {
-        var overlaytype = (string)obj;
+        var focusParameter = (string)obj;
         // The command parameter decides both flags: an empty or whitespace value allows host
         // updates, and only the exact string "True" allows title updates. Any other value blocks
         // titles.
-        if (string.IsNullOrWhiteSpace(overlaytype))
+        if (string.IsNullOrWhiteSpace(focusParameter))
         {
             Instance.CanUpdateHost = true;
         }
@@ -167,7 +167,7 @@ public partial class DashboardPageViewModel : BaseViewModel
             Instance.CanUpdateHost = false;
         }
 
-        if (overlaytype == "True")
+        if (focusParameter == "True")
         {
             Instance.CanUpdateTitle = true;
         }
@@ -520,14 +520,14 @@ public partial class DashboardPageViewModel : BaseViewModel
     /// Returns the placeholder "-" when the value is to be hidden, so hidden numbers look the same
     /// as ones not yet loaded.
     /// </summary>
-    public static string MakeHidden(bool hidden, string type)
+    public static string MakeHidden(bool hidden, string value)
     {
         if (hidden)
         {
             return Placeholder;
         }
 
-        return type;
+        return value;
     }
 
     /// <summary>

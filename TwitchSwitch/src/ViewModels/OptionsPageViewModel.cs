@@ -32,7 +32,7 @@ public class OptionsPageViewModel : BaseViewModel
 {
     public CommandsViewModel CommandModel { get; set; }
     public static OptionsModel OptionsModel { get; set; }
-    private static Timer test;
+    private static Timer elapsedTimer;
 
     /// <summary>
     /// Win32 ARP lookup from iphlpapi; fills pMacAddr with the hardware address for DestIP and sets
@@ -76,7 +76,7 @@ public class OptionsPageViewModel : BaseViewModel
             {
                 // Restarts the elapsed-time counter shown by the timer at the moment an ad break
                 // begins.
-                i = 1;
+                ticks = 1;
                 // CommercialDurat is stored as an index from 0 to 5; GetDuration turns it into
                 // seconds, for example 2 becomes 90.
                 var commercialDuration = (CommercialLength)GetDuration(Settings.Default.CommercialDurat);
@@ -164,29 +164,29 @@ public class OptionsPageViewModel : BaseViewModel
     /// Tick counter shared by the timer, RunCommercial and TimerStop; each tick stands for one
     /// second.
     /// </summary>
-    private static int i = 1;
+    private static int ticks = 1;
     public static void TimerStart()
     {
         // The timer is created once and reused, so Elapsed is never subscribed twice.
-        if (Null.IsNull(test))
+        if (Null.IsNull(elapsedTimer))
         {
-            test = new Timer(1000);
-            test.Elapsed += Test_Elapsed;
+            elapsedTimer = new Timer(1000);
+            elapsedTimer.Elapsed += ElapsedTimer_Elapsed;
         }
-        test.Start();
+        elapsedTimer.Start();
     }
 
     public static void TimerStop()
     {
-        i = 1;
-        MainWindowViewModel.Instance.Time = $"Time: {i}";
-        test?.Stop();
+        ticks = 1;
+        MainWindowViewModel.Instance.Time = $"Time: {ticks}";
+        elapsedTimer?.Stop();
     }
 
     /// <summary>
     /// Runs on a thread-pool thread, so the UI property is set through the dispatcher.
     /// </summary>
-    private static void Test_Elapsed(object sender, ElapsedEventArgs e)
+    private static void ElapsedTimer_Elapsed(object sender, ElapsedEventArgs e)
     {
         try
         {
@@ -195,9 +195,9 @@ public class OptionsPageViewModel : BaseViewModel
                 // The interval is one hour divided by (1 + CommercialRepeat) in milliseconds; with
                 // CommercialRepeat = 3 that is 3600000 / 4 = 900000.
                 MainWindowViewModel.Instance.Time =
-                    $"Time: {(i * 1000)} Interval: {(3600000 / (1 + Settings.Default.CommercialRepeat))}";
+                    $"Time: {(ticks * 1000)} Interval: {(3600000 / (1 + Settings.Default.CommercialRepeat))}";
             });
-            i++;
+            ticks++;
         }
         catch (Exception)
         {
