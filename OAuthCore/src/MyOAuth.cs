@@ -92,7 +92,7 @@ namespace OAuth.Core
             _scopes = sb.ToString().Remove(sb.Length - 1, 1);
             _oAuthUrl = "https://id.twitch.tv/oauth2/authorize?client_id=" + _client_ID + "&redirect_uri=http://localhost:61324&response_type=code&scope=" + _scopes;
             _responseUrl = responseUrl;
-            _responseMethod = new Func<string, string>(SendResponse);
+            _responseMethod = SendResponse;
         }
 
         #region Events
@@ -341,14 +341,12 @@ namespace OAuth.Core
 
         private string SendResponse(string url)
         {
-            var meta = $@"
+            return $@"
             <html>
             <head>
             <meta http-equiv=""Refresh"" content=""0; url={url}""/>
             </head>
             </html>";
-
-            return meta;
         }
         #endregion
     }

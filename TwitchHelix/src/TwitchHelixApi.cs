@@ -392,7 +392,7 @@ namespace TwitchHelix
             if (stream.Streams.Length == 0)
             {
                 OnLog("Failed no stream found maybe offline?");
-                return new TimeSpan(0,0,0);
+                return TimeSpan.Zero;
             }
 
             // Elapsed time is measured against UTC now, and an offline channel returns zero.
@@ -931,7 +931,7 @@ namespace TwitchHelix
         {
             // Both condition ids are set to the account itself, so the subscription targets the
             // own channel as both broadcaster and moderator.
-            var response = await this._api.Helix.EventSub.CreateEventSubSubscriptionAsync(
+            return await this._api.Helix.EventSub.CreateEventSubSubscriptionAsync(
                 type,
                 version,
                 new Dictionary<string, string>
@@ -941,7 +941,6 @@ namespace TwitchHelix
                 },
                 EventSubTransportMethod.Websocket,
                 sessionId);
-            return response;
         }
 
         public async Task TimeoutUser(int duration, string username, string reason = "")

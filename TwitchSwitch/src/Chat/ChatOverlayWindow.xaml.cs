@@ -103,7 +103,7 @@ namespace Twitch_Switch.Chat
                 case nameof(Settings.ChatShowPlatform):
                 case nameof(Settings.ChatFontSize):
                     // these change the message layout — refresh it
-                    ((System.Windows.Data.CollectionView)ChatList.Items).Refresh();
+                    ChatList.Items.Refresh();
                     // Re-layout can change item heights, so the view is pinned back to the newest
                     // message.
                     ScrollToNewest();

@@ -99,7 +99,7 @@ namespace Twitch_Switch.Chat
                 Badges = new[] { new ChatBadge("SUB", null) },
                 Tokens = ChatMessage.Words(
                     "This is a test message to check font size, wrapping and the " +
-                    "background of the chat overlay.", "#FFFFFF").ToList(),
+                    "background of the chat overlay.", ChatColors.Text).ToList(),
             });
         }
 

@@ -612,9 +612,7 @@ namespace Twitch_Switch.Commands
         private static void TwitchClient_OnJoinedChannel(object sender, OnJoinedChannelArgs e)
         {
             // The version placed in the chat message comes from the entry assembly.
-            AssemblyInfo info = new AssemblyInfo(Assembly.GetEntryAssembly());
-            var version = info.Version;
-            MainWindowViewModel.TwitchClient.SendMessage(e.Channel, "I use Twitch Switch v." + version + " by Evnonix to update my game on twitch https://tinyurl.com/example", false);
+            MainWindowViewModel.TwitchClient.SendMessage(e.Channel, "I use Twitch Switch v." + new AssemblyInfo(Assembly.GetEntryAssembly()).Version + " by Evnonix to update my game on twitch https://tinyurl.com/example", false);
         }
 
         private static void TitleListViewSelectionChanged(object SelectedItem)
@@ -744,7 +742,7 @@ namespace Twitch_Switch.Commands
 
             if (SearchGamesItem == null) return;
 
-            await MainWindowViewModel.SelectStatus((UserGames)SearchGamesItem);
+            await MainWindowViewModel.SelectStatus(uGame);
 
             // Channel properties are refreshed only when the Dashboard is showing, since only that
             // page displays them.

@@ -322,8 +322,7 @@ namespace Twitch_Switch.ViewModels
             if (File.Exists(MainWindowViewModel.JsonNewGamesCollection))
             {
                 // The file is read before the comparison below, so it compares the stored list.
-                ObservableCollection<BaseGamesModel>? newGamesCollection = JsonConvert.DeserializeObject<ObservableCollection<BaseGamesModel>>(File.ReadAllText(MainWindowViewModel.JsonNewGamesCollection))!;
-                NewGamesCollection = newGamesCollection;
+                NewGamesCollection = JsonConvert.DeserializeObject<ObservableCollection<BaseGamesModel>>(File.ReadAllText(MainWindowViewModel.JsonNewGamesCollection));
                 CompareCollectionsRemoveItem();
             }
         }
@@ -384,7 +383,7 @@ namespace Twitch_Switch.ViewModels
                 );
 
                 HttpResponseMessage response = await _insertHttp.PostAsync(ServerAddress.Backend("https://games.example/api/games_create"), content);
-                string jsonString = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
 
                 return;
             }

@@ -27,65 +27,65 @@ public partial class DashboardPageViewModel : BaseViewModel
 {
     private const string Placeholder = "-";
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _canUpdateHost = true;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _canUpdateTitle = true;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _follower = Placeholder;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _session = Placeholder;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _subPoints = Placeholder;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _subscriber = Placeholder;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _viewer = Placeholder;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _views = Placeholder;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _preRoll = Placeholder;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _recentGamesCollectionSize = "209";
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string? _title;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string? _goLive;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _canRaid;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _prerollVisibility;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _sessionVisibility;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _viewerVisibility;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _canAdvertising;
     public ObservableCollection<Host> HostCollection { get; set; } = new();
     public ObservableCollection<UserGames> RecentGamesPlayedCollection { get; set; } = new();
     public static ObservableCollection<string> UserTitleCollection { get; set; } = new();
 
-    public RelayCommand RefreshHostRaidListCmd { get; set; } = new(RefreshHostRaidList!);
-    public RelayCommand RemoveTitleCommand { get; set; } = new(RemoveTitle!);
-    public RelayCommand GotKeyboardFocusCommand { get; set; } = new(GotKeyboardFocus!);
-    public RelayCommand LoadedCommand { get; set; } = new(Loaded!);
-    public RelayCommand LostKeyboardFocusCommand { get; set; } = new(GotKeyboardFocus!);
+    public RelayCommand RefreshHostRaidListCmd { get; set; } = new(RefreshHostRaidList);
+    public RelayCommand RemoveTitleCommand { get; set; } = new(RemoveTitle);
+    public RelayCommand GotKeyboardFocusCommand { get; set; } = new(GotKeyboardFocus);
+    public RelayCommand LoadedCommand { get; set; } = new(Loaded);
+    public RelayCommand LostKeyboardFocusCommand { get; set; } = new(GotKeyboardFocus);
 
     public OptionsModel OptionsModel { get; set; } = new();
     public CommandsViewModel CommandModel { get; set; } = new();

@@ -492,8 +492,7 @@ namespace Twitch_Switch.ViewModels
             try
             {
                 var api = App.Services.GetRequiredService<IApiClient>();
-                var response = await api.GetUserOnlineAsync("useronline");
-                Instance.UserOnline = response;
+                Instance.UserOnline = await api.GetUserOnlineAsync("useronline");
             }
             catch (Exception ex)
             {
@@ -1520,9 +1519,7 @@ namespace Twitch_Switch.ViewModels
                 Logger.Log("Loading GamesCollection.... Source: " + source);
                 string gamesCollection = await _gamesHttp.GetStringAsync(ServerAddress.Backend("https://streamtool.example/GamesCollection.json"));
 
-                ObservableCollection<BaseGamesModel> collection = JsonConvert.DeserializeObject<ObservableCollection<BaseGamesModel>>(gamesCollection);
-
-                return collection;
+                return JsonConvert.DeserializeObject<ObservableCollection<BaseGamesModel>>(gamesCollection);
             }
             catch (Exception ex)
             {
