@@ -149,7 +149,7 @@ public class GamesButton : Button
     /// </summary>
     public static readonly DependencyProperty ShowUserLiveStreamProperty =
         DependencyProperty.Register("ShowUserLiveStream", typeof(Visibility), typeof(GamesButton),
-            new PropertyMetadata(null));
+            new PropertyMetadata(Visibility.Visible));
 
     public Visibility ShowUserLiveStream
     {
