@@ -241,8 +241,8 @@ public sealed class TwitchTokenGenerator : IDisposable
       var psi = new ProcessStartInfo { UseShellExecute = true, FileName = $"{_oAuthUrl}&state={state}" };
       Process.Start(psi);
 
-      // Task.Delay(Timeout.Infinite) only completes when the 2-minute token cancels it, so it acts as the
-      // timeout for the browser reply.
+      // Task.Delay(Timeout.Infinite) only completes when the 2-minute token cancels it, so it acts
+      // as the timeout for the browser reply.
       var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
       var contextTask = listener.GetContextAsync();
       var completed = await Task.WhenAny(contextTask, Task.Delay(Timeout.Infinite, cts.Token));
